@@ -269,7 +269,7 @@ namespace GHWoRLauncherNative
             if (File.Exists(manual)) File.Delete(manual);
         }
 
-        private static bool HasCustomCdlNames(IEnumerable<string> names)
+        internal static bool HasCustomCdlNames(IEnumerable<string> names)
         {
             foreach (string name in names)
             {

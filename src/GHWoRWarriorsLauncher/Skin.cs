@@ -24,7 +24,7 @@ namespace GHWoRWarriorsLauncher
         static readonly Color Paper = Color.FromArgb(245, 233, 207);
         static readonly Dictionary<Form, string> Roots = new Dictionary<Form, string>();
         static readonly Dictionary<string, Image> Images = new Dictionary<string, Image>();
-        static readonly Dictionary<Control, string> SectionCaptions = new Dictionary<Control, string>();
+        internal static readonly Dictionary<Control, string> SectionCaptions = new Dictionary<Control, string>();
         static readonly Dictionary<string, ComboBox> InternalScaleControls = new Dictionary<string, ComboBox>(StringComparer.OrdinalIgnoreCase);
         static readonly Dictionary<ComboBox, Control> ComboArrows = new Dictionary<ComboBox, Control>();
 
@@ -273,8 +273,10 @@ namespace GHWoRWarriorsLauncher
             combo.LocationChanged += delegate { layout(); };
             combo.SizeChanged += delegate { layout(); };
             // This instance stays reachable through the HandleCreated and HandleDestroyed handlers
-            // it attached to the combo, so it needs no stored reference.
-            new ComboFace(combo);
+            // it attached to the combo, so it needs no stored reference. It paints through
+            // user32's BeginPaint, which only Windows has; elsewhere (Mono) DrawItem above paints
+            // the face.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) new ComboFace(combo);
             ComboArrows[combo] = arrow;
         }
 
@@ -530,7 +532,7 @@ namespace GHWoRWarriorsLauncher
             return joined == null ? null : joined.ToArray();
         }
 
-        static void BuildShaderPacks(string root)
+        internal static void BuildShaderPacks(string root)
         {
             string shaders = Path.Combine(root, "shaders");
             string player = "";
