@@ -444,7 +444,7 @@ namespace GHWoRLauncherNative {
                         using(var package=new WoRStfsCacheReader(file)) {
                             // Only packages whose embedded title id equals this constant are kept,
                             // and the file name and location play no part in the match.
-                            if(package.TitleId==0x41560883u) found.Add(file);
+                            if(package.TitleId==0x41560830u) found.Add(file);
                         }
                     } catch { }
                 }

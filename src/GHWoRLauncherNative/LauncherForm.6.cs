@@ -475,7 +475,7 @@ namespace GHWoRLauncherNative
 
                 using (var reader = new WoRStfsCacheReader(path))
                 {
-                    if (reader.TitleId != 0x41560883u) return false;
+                    if (reader.TitleId != 0x41560830u) return false;
                     var metadata = reader.ExtractCacheMetadata();
 
                     // A custom HAS to show its actual fragments inside Custom Songs.

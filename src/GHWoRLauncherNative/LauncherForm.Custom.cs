@@ -15,7 +15,7 @@ namespace GHWoRLauncherNative
             if (!System.IO.File.Exists(candidate)) throw new System.IO.FileNotFoundException("Final performance STFS was not created.", candidate);
             using (WoRStfsCacheReader reader = new WoRStfsCacheReader(candidate))
             {
-                if (reader.TitleId != 0x41560883u) throw new System.IO.InvalidDataException("Final performance STFS has the wrong Title ID: " + reader.TitleId.ToString("X8"));
+                if (reader.TitleId != 0x41560830u) throw new System.IO.InvalidDataException("Final performance STFS has the wrong Title ID: " + reader.TitleId.ToString("X8"));
                 System.Collections.Generic.Dictionary<string, byte[]> metadata = reader.ExtractCacheMetadata();
                 string expectedCdl = "cdl" + dlcId.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".pak.xen";
                 // File-table names are compared without regard to case, so CDL12.PAK.XEN also
