@@ -84,7 +84,7 @@ using System.Drawing; using System.Collections.Generic; using System.Text; using
         tabs=new DarkTabControl();tabs.SetBounds(18,70,ClientSize.Width-36,ClientSize.Height-145);tabs.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right|AnchorStyles.Bottom;Controls.Add(tabs);
         tabs.TabPages.Add(BuildGraphicsPage());
         TabPage controls=BuildControlsPage();tabs.TabPages.Add(controls);
-        TabPage folders=BuildFoldersPage();tabs.TabPages.Add(folders);
+        TabPage folders=BuildFoldersPage();tabs.TabPages.Add(folders);tabs.TabPages.Add(BuildDlcPage());
         TabPage rex=BuildRexGluePage();tabs.TabPages.Add(rex);
         // The confirmation appears only when SaveAll reports success.
         DarkButton save=new DarkButton{Text=T("Guardar","Save")};save.SetBounds(ClientSize.Width-360,ClientSize.Height-58,105,34);save.Anchor=AnchorStyles.Bottom|AnchorStyles.Right;save.Click+=delegate{if(SaveAll())GHWoRWorSkin.WorBox.Show(this,T("Configuración guardada.","Configuration saved."),"GH Metallica Launcher",MessageBoxButtons.OK,MessageBoxIcon.Information);};Controls.Add(save);

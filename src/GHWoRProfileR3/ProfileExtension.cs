@@ -39,7 +39,7 @@ namespace GHWoRProfileR3 {
                 if (!form.GetType().FullName.EndsWith(".LauncherForm", StringComparison.Ordinal)) continue;
                 // integrated is set even when adding the tab throws, so the error is reported once
                 // instead of on every idle tick.
-                try { AddProfileTab(form); integrated=true; Application.Idle -= OnApplicationIdle; return; }
+                try { AddProfileTab(form); AddDlcEnhancements(form); integrated=true; Application.Idle -= OnApplicationIdle; return; }
                 catch (Exception ex) { integrated=true; Application.Idle -= OnApplicationIdle; ReportFatal(ex); return; }
             }
         }

@@ -17,7 +17,7 @@ namespace GHMetallicaLauncher.Tests
         [Fact]
         public void Start_shows_the_skinned_tabs_with_Perfil_in_place_of_ReXGlue()
         {
-            Assert.Equal(new[] { "Gráficos", "Controles", "Carpetas", "Perfil" }, window.Tabs);
+            Assert.Equal(new[] { "Gráficos", "Controles", "Carpetas", "DLC / Customs", "Perfil" }, window.Tabs);
             Assert.Equal("Guitar Hero: Metallica", Ui.Run(() => window.Form.Text));
         }
 
@@ -46,5 +46,25 @@ namespace GHMetallicaLauncher.Tests
                 Assert.Contains("user_profile_name = \"Kirk\"", File.ReadAllText(window.TomlPath));
             }
         }
-    }
+    
+        [Fact]
+        public void Go_to_file_opens_explorer_with_the_package_selected()
+        {
+            string package = Packages.Write(Path.Combine(window.User, "Content", "0000000000000000", "41560830", "00000002", "song_ghwor"), 0x41560830u, "Song");
+            string log = Path.Combine(window.User, "opened.log");
+            string stubs = Path.GetFullPath(Path.Combine(Install.Bin, "..", "..", "..", "..", "..", "stubs", "bin"));
+            Environment.SetEnvironmentVariable("GHM_STUB_OPEN_LOG", log);
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            window.Page("DLC / Customs");
+            window.Form.Call("RefreshDlc");
+            Ui.Run(() =>
+            {
+                DataGridView grid = window.Form.Get<DataGridView>("dlcGrid");
+                grid.CurrentCell = grid.Rows[0].Cells["Display"];
+                grid.ContextMenuStrip.Items[0].PerformClick();
+            });
+            for (int i = 0; i < 100 && !File.Exists(log); i++) System.Threading.Thread.Sleep(100);
+            Assert.Equal("explorer.exe /select," + package, File.ReadAllText(log).Trim().Replace('\\', '/'));
+        }
+}
 }

@@ -108,7 +108,12 @@ namespace GHMetallicaLauncher.Tests
         {
             MethodInfo m = o.GetType().GetMethods(Any).First(x => x.Name == name && x.GetParameters().Length == args.Length);
             try { return Ui.Run(() => m.Invoke(o, args)); }
-            catch (TargetInvocationException ex) { throw ex.InnerException; }
+            catch (TargetInvocationException ex)
+            {
+                Exception inner = ex;
+                while (inner is TargetInvocationException) inner = inner.InnerException;
+                throw inner;
+            }
         }
 
         public static object Static(Type type, string name, params object[] args)
