@@ -88,10 +88,11 @@ using System.Drawing; using System.Collections.Generic; using System.Text; using
         TabPage rex=BuildRexGluePage();tabs.TabPages.Add(rex);
         // The confirmation appears only when SaveAll reports success.
         DarkButton save=new DarkButton{Text=T("Guardar","Save")};save.SetBounds(ClientSize.Width-360,ClientSize.Height-58,105,34);save.Anchor=AnchorStyles.Bottom|AnchorStyles.Right;save.Click+=delegate{if(SaveAll())GHWoRWorSkin.WorBox.Show(this,T("Configuración guardada.","Configuration saved."),"GH Metallica Launcher",MessageBoxButtons.OK,MessageBoxIcon.Information);};Controls.Add(save);
-        // Launching needs CanLaunch and a successful SaveAll. Settings are therefore saved even
+        // Launching needs CanLaunch, a successful SaveAll and the export support that the
+        // installed content needs (EnsureExportSupportBeforeLaunch). Settings are therefore saved even
         // when GHM.exe turns out to be missing, and the form closes only after StartGame is
         // called.
-        DarkButton play=new DarkButton{Text=T("Guardar y jugar","Save & Play")};play.SetBounds(ClientSize.Width-245,ClientSize.Height-58,135,34);play.Anchor=AnchorStyles.Bottom|AnchorStyles.Right;play.Click+=delegate{if(GHWoRWarriorsLauncher.Skin.CanLaunch(this)&&SaveAll()){if(!File.Exists(gameExe)){GHWoRWorSkin.WorBox.Show(this,T("No encontré GHM.exe.","GHM.exe was not found."),"GH Metallica Launcher",MessageBoxButtons.OK,MessageBoxIcon.Error);return;}GHWoRWarriorsLauncher.Skin.StartGame(new ProcessStartInfo{FileName=gameExe,WorkingDirectory=root,UseShellExecute=true});Close();}};Controls.Add(play);
+        DarkButton play=new DarkButton{Text=T("Guardar y jugar","Save & Play")};play.SetBounds(ClientSize.Width-245,ClientSize.Height-58,135,34);play.Anchor=AnchorStyles.Bottom|AnchorStyles.Right;play.Click+=delegate{if(GHWoRWarriorsLauncher.Skin.CanLaunch(this)&&SaveAll()&&EnsureExportSupportBeforeLaunch()){if(!File.Exists(gameExe)){GHWoRWorSkin.WorBox.Show(this,T("No encontré GHM.exe.","GHM.exe was not found."),"GH Metallica Launcher",MessageBoxButtons.OK,MessageBoxIcon.Error);return;}GHWoRWarriorsLauncher.Skin.StartGame(new ProcessStartInfo{FileName=gameExe,WorkingDirectory=root,UseShellExecute=true});Close();}};Controls.Add(play);
         // This opens the TOML with whatever program the shell associates with it.
         DarkButton open=new DarkButton{Text=T("Abrir TOML","Open TOML")};open.SetBounds(ClientSize.Width-100,ClientSize.Height-58,82,34);open.Anchor=AnchorStyles.Bottom|AnchorStyles.Right;open.Click+=delegate{Process.Start(new ProcessStartInfo{FileName=cfgPath,UseShellExecute=true});};Controls.Add(open);
     }
