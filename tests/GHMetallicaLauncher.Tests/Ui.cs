@@ -68,6 +68,7 @@ namespace GHMetallicaLauncher.Tests
     sealed class Install : IDisposable
     {
         public readonly string Root, User;
+        readonly List<Form> forms = new List<Form>();
         public static string Bin { get { return AppDomain.CurrentDomain.BaseDirectory; } }
 
         public Install(string toml = "", bool game = true)
@@ -84,7 +85,11 @@ namespace GHMetallicaLauncher.Tests
         public string Toml { get { return File.ReadAllText(TomlPath); } }
         public string Content(params string[] parts) { return Path.Combine(new[] { User, "Content", "0000000000000000" }.Concat(parts).ToArray()); }
 
-        public LauncherForm Form() { return Ui.Run(() => { var f = new LauncherForm(Root); f.CreateControl(); return f; }); }
+        /// <summary>
+        /// A launcher window on this root, closed with the root, so that later tests find no
+        /// stray window among the open forms.
+        /// </summary>
+        public LauncherForm Form() { return Ui.Run(() => { var f = new LauncherForm(Root); f.CreateControl(); forms.Add(f); return f; }); }
 
         /// <summary>
         /// Runs the launcher exe as a user would, and returns its exit code.
@@ -95,7 +100,11 @@ namespace GHMetallicaLauncher.Tests
             using (Process p = Process.Start(info)) { p.WaitForExit(60000); return p.ExitCode; }
         }
 
-        public void Dispose() { try { Directory.Delete(Root, true); } catch { } }
+        public void Dispose()
+        {
+            Ui.Run(() => forms.ForEach(f => f.Dispose()));
+            try { Directory.Delete(Root, true); } catch { }
+        }
     }
 
     static class Reflect

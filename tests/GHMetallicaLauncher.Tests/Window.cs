@@ -31,7 +31,7 @@ namespace GHMetallicaLauncher.Tests
                 form.Show();
                 return form;
             });
-            for (int i = 0; i < 100 && !Tabs.Contains("Perfil") || Tabs.Any(t => t.Trim().Length == 0); i++) Ui.Pump(100);
+            for (int i = 0; i < 100 && (!Tabs.Contains("Perfil") || Tabs.Any(t => t.Trim().Length == 0)); i++) Ui.Pump(100);
         }
 
         public string[] Tabs { get { return Ui.Run(() => Form.Get<TabControl>("tabs").TabPages.Cast<TabPage>().Select(p => p.Text).ToArray()); } }
