@@ -124,12 +124,5 @@ namespace GHMetallicaLauncher.Tests
                 throw inner;
             }
         }
-
-        public static object Static(Type type, string name, params object[] args)
-        {
-            MethodInfo m = type.GetMethods(Any).First(x => x.Name == name && x.GetParameters().Length == args.Length);
-            try { return m.Invoke(null, args); }
-            catch (TargetInvocationException ex) { throw ex.InnerException; }
-        }
     }
 }
