@@ -18,15 +18,17 @@ namespace GHWoRWorSkin
             StartPosition = FormStartPosition.CenterParent;
             BackColor = Color.FromArgb(20, 15, 12); ForeColor = Color.FromArgb(245, 233, 207);
             Font = new Font("Segoe UI", 9.5f);
-            // Long texts such as exception traces scroll inside the box instead of growing it past
-            // 420 px.
-            Size measured = TextRenderer.MeasureText(text ?? "", Font, new Size(480, 0), TextFormatFlags.WordBreak);
-            int height = Math.Min(420, Math.Max(40, measured.Height + 8));
-            ClientSize = new Size(520, height + 74);
             TextBox message = new TextBox { Text = (text ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n"), Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = BackColor, ForeColor = ForeColor, TabStop = false };
-            message.ScrollBars = measured.Height + 8 > height ? ScrollBars.Vertical : ScrollBars.None;
-            message.SetBounds(20, 18, 480, height);
+            message.SetBounds(20, 18, 480, 420);
             Controls.Add(message);
+            // The height is read from where the TextBox itself puts the last character (it wraps
+            // once its handle exists), since it breaks a long path at any character. Long texts
+            // such as exception traces scroll inside the box instead of growing it past 420 px.
+            int measured = message.Handle == IntPtr.Zero ? 0 : message.GetPositionFromCharIndex(Math.Max(0, message.TextLength - 1)).Y + message.Font.Height;
+            int height = Math.Min(420, Math.Max(40, measured + 8));
+            ClientSize = new Size(520, height + 74);
+            message.ScrollBars = measured + 8 > height ? ScrollBars.Vertical : ScrollBars.None;
+            message.Height = height;
             bool yesNo = buttons == MessageBoxButtons.YesNo;
             AddButton(yesNo ? (Polish.IsEnglish ? "Yes" : "Sí") : (Polish.IsEnglish ? "OK" : "Aceptar"), yesNo ? DialogResult.Yes : DialogResult.OK, yesNo ? 290 : 400);
             if (yesNo) AddButton("No", DialogResult.No, 400);
