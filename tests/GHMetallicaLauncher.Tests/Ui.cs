@@ -46,7 +46,7 @@ namespace GHMetallicaLauncher.Tests
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            ready.Wait();
+            if (!ready.Wait(30000)) throw new InvalidOperationException("The UI thread did not start: no X display.");
             marshal = control;
         }
 
