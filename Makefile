@@ -1,6 +1,4 @@
 # make test: builds everything and runs the tests under Xvfb.
-# -noreset: Mono's WinForms opens and closes a first X connection; if that leaves Xvfb with no client, Xvfb
-# resets, and the connection the UI thread opens next can fail.
 # make run:  builds, lays out an install root in run/ with the stand-ins, and starts the launcher.
 RUN ?= run
 OUT = src/bin/Debug/net48
@@ -12,6 +10,8 @@ build:
 	dotnet build -nologo -v q src
 	for s in $(STUBS); do dotnet build -nologo -v q $$s || exit 1; done
 
+# -noreset: Mono's WinForms opens and closes a first X connection; if that leaves Xvfb with no client, Xvfb
+# resets, and the connection the UI thread opens next can fail.
 test:
 	xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" dotnet test -nologo tests/GHMetallicaLauncher.Tests
 
