@@ -441,7 +441,7 @@ namespace GHWoRWarriorsLauncher
         static int SelectedScale(string root)
         {
             ComboBox selector;
-            if (InternalScaleControls.TryGetValue(root, out selector) && selector.SelectedItem != null && selector.SelectedItem.ToString() != "1x")
+            if (InternalScaleControls.TryGetValue(root, out selector) && selector.SelectedItem != null)
                 return selector.SelectedItem.ToString()[0] - '0';
             return SavedScale(root);
         }

@@ -120,6 +120,12 @@ namespace GHMetallicaLauncher.Tests
                 Assert.True((bool)form.Call("SaveAll"));
                 Assert.Contains("draw_resolution_scale_x = 2", install.Toml);
                 Assert.Contains("vulkan_internal_scale=2", File.ReadAllText(Path.Combine(install.Root, "GH Metallica Launcher.ini")));
+
+                // Going back to 1x over a saved 2x saves 1x.
+                Ui.Run(() => scale.SelectedItem = "1x");
+                Assert.True((bool)form.Call("SaveAll"));
+                Assert.Contains("draw_resolution_scale_x = 1", install.Toml);
+                Assert.Contains("vulkan_internal_scale=1", File.ReadAllText(Path.Combine(install.Root, "GH Metallica Launcher.ini")));
             }
         }
     }
