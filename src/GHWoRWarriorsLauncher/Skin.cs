@@ -853,8 +853,8 @@ namespace GHWoRWarriorsLauncher
             info.UseShellExecute = false;
             StringBuilder arguments = new StringBuilder(info.Arguments ?? "");
             // Every key = value line becomes one "--key=value" argument. Section headers have no
-            // '=' and are skipped.
-            foreach (Match match in Regex.Matches(toml, @"(?m)^\s*([A-Za-z0-9_]+)\s*=\s*(.+?)\s*$"))
+            // '=' and are skipped. A trailing # comment after the value is not part of it.
+            foreach (Match match in Regex.Matches(toml, @"(?m)^\s*([A-Za-z0-9_]+)\s*=\s*(""(?:[^""\\]|\\.)*""|.+?)\s*(?:#.*)?$"))
             {
                 string key = match.Groups[1].Value;
                 string value = match.Groups[2].Value;

@@ -30,7 +30,7 @@ namespace GHMetallicaLauncher.Tests
         [Fact]
         public void Save_and_Play_starts_GHM_with_one_argument_per_setting_and_closes_the_launcher()
         {
-            using (var install = new Install("game_data_root = \"\"\nghm_joystick_name = \"Pad X\"\n"))
+            using (var install = new Install("game_data_root = \"\"\nghm_joystick_name = \"Pad X\"\nuser_profile_xuid = \"E000012345678901\" # kept by Perfil\n"))
             {
                 LauncherForm form = Shown(install);
                 Play(form);
@@ -38,6 +38,7 @@ namespace GHMetallicaLauncher.Tests
                 Assert.Contains("ghm_joystick_name = Pad X\n", log.Replace("\r\n", "\n"));
                 Assert.Contains("gpu_plugin = ghmvk\n", log.Replace("\r\n", "\n"));
                 Assert.Contains("video_mode_width = 1280\n", log.Replace("\r\n", "\n"));
+                Assert.Contains("user_profile_xuid = E000012345678901\n", log.Replace("\r\n", "\n"));
                 Assert.DoesNotContain("game_data_root", log);
                 Assert.True(Ui.Run(() => form.IsDisposed));
             }
