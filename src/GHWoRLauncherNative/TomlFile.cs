@@ -33,13 +33,15 @@ namespace GHWoRLauncherNative
 
         /// <summary>
         /// The first line of the key wins. A quoted value comes back without its quotes and with
-        /// \\ and \" unescaped, so "C:\\Games" gives C:\Games.
+        /// \\ and \" unescaped, so "C:\\Games" gives C:\Games. A trailing # comment is dropped.
         /// </summary>
         public string Get(string key, string fallback)
         {
             int i = IndexOf(key, 0);
             if (i < 0) return fallback;
             string v = lines[i].Substring(lines[i].IndexOf('=') + 1).Trim();
+            Match m = Regex.Match(v, @"^(""(?:[^""\\]|\\.)*""|.+?)\s*(?:#.*)?$");
+            if (m.Success) v = m.Groups[1].Value;
             if (v.Length < 2 || v[0] != '"' || v[v.Length - 1] != '"') return v;
             StringBuilder sb = new StringBuilder();
             for (int c = 1; c < v.Length - 1; c++)

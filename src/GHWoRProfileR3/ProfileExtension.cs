@@ -385,8 +385,8 @@ namespace GHWoRProfileR3 {
         static string GetKeyFromToml(string path,string key,string fallback) {
             if(!File.Exists(path)) return fallback;
             // Multiline match on the first line holding the key. The lazy group plus \s*$ drops
-            // trailing spaces.
-            Match m=Regex.Match(File.ReadAllText(path,Encoding.UTF8), @"(?m)^\s*"+Regex.Escape(key)+@"\s*=\s*(.+?)\s*$");
+            // trailing spaces, and a trailing # comment is dropped too.
+            Match m=Regex.Match(File.ReadAllText(path,Encoding.UTF8), @"(?m)^\s*"+Regex.Escape(key)+@"\s*=\s*(""(?:[^""\\]|\\.)*""|.+?)\s*(?:#.*)?$");
             if(!m.Success) return fallback;
             // Only one pair of surrounding quotes is removed and nothing is unescaped. A missing
             // file or key returns the fallback, but an empty quoted value returns "".

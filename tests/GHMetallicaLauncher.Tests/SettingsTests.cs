@@ -108,11 +108,12 @@ namespace GHMetallicaLauncher.Tests
             string path = Path.GetTempFileName();
             try
             {
-                File.WriteAllText(path, "# comment\nname = \"a \\\\ b \\\"c\\\"\"\nhz = 60\nname = \"second\"\nflag = true\nbad = x\n");
+                File.WriteAllText(path, "# comment\nname = \"a \\\\ b \\\"c\\\"\"\nhz = 60\nname = \"second\"\nflag = true\nbad = x\ndir = \"C:\\\\g#1\" # games\n");
                 var toml = new TomlFile(path);
                 Assert.Equal("a \\ b \"c\"", toml.Get("NAME", "-"));
                 Assert.Equal("60", toml.Get("hz", "-"));
                 Assert.Equal("-", toml.Get("missing", "-"));
+                Assert.Equal("C:\\g#1", toml.Get("dir", "-"));
                 Assert.Equal(60, toml.GetInt("hz", 0));
                 Assert.Equal(5, toml.GetInt("bad", 5));
                 Assert.True(toml.GetBool("flag", false));
@@ -122,7 +123,7 @@ namespace GHMetallicaLauncher.Tests
                 toml.Set("path", TomlFile.Quote("C:\\x \"y\""));
                 toml.Remove("name");
                 toml.Save();
-                Assert.Equal("# comment\nhz = 75\nflag = true\nbad = x\npath = \"C:\\\\x \\\"y\\\"\"\n", File.ReadAllText(path).Replace("\r\n", "\n"));
+                Assert.Equal("# comment\nhz = 75\nflag = true\nbad = x\ndir = \"C:\\\\g#1\" # games\npath = \"C:\\\\x \\\"y\\\"\"\n", File.ReadAllText(path).Replace("\r\n", "\n"));
                 Assert.Equal("C:\\x \"y\"", new TomlFile(path).Get("path", ""));
                 Assert.Equal(new[] { "hz=75", "bad=x" }, toml.Matching(@"^(hz|bad) = (\S+)$").Select(kv => kv.Key + "=" + kv.Value).ToArray());
                 Assert.Equal("false", TomlFile.Bool(false));

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using GHWoRLauncherNative;
 using Xunit;
@@ -44,6 +45,10 @@ namespace GHMetallicaLauncher.Tests
                 Assert.Equal(boxes + 1, Ui.Boxes.Count);
                 Assert.Contains("user_profile_name = \"Kirk\"", File.ReadAllText(window.TomlPath));
             }
+            // The name shown on the tab comes without a trailing comment.
+            string commented = Path.Combine(window.User, "commented.toml");
+            File.WriteAllText(commented, "user_profile_name = \"Lars\" # drums\n");
+            Assert.Equal("Lars", typeof(GHWoRProfileR3.ProfileExtension).GetMethod("GetNameFromToml", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { commented }));
         }
     
         [Fact]
