@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using GHWoRLauncherNative;
 using Xunit;
@@ -148,6 +149,25 @@ namespace GHMetallicaLauncher.Tests
                 Assert.Contains("ok=True", text);
                 Assert.Contains("compatibility_seed_songs=2", text);
                 Assert.Matches(@"(?m)^source=.*GH5 BH Missing Exports\r?$", text);
+            }
+        }
+
+        static object Static(string name, params object[] args)
+        {
+            try { return typeof(LauncherForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
+
+        [Fact]
+        public void Performance_import_takes_only_a_41560830_package_and_checks_its_file_table()
+        {
+            using (var install = new Install())
+            {
+                string song = Packages.Write(Path.Combine(install.Root, "out", "song"), 0x41560830u, "Song", Packages.File("cmanifest_1.pak.xen", new byte[1]));
+                string other = Packages.Write(Path.Combine(install.Root, "out", "other"), 0x41560840u, "Other", Packages.Song(12));
+                Assert.Equal(song, Static("FindWoRBuildCandidate", install.Root));
+                Assert.Contains("missing cdl12.pak.xen", Assert.Throws<InvalidDataException>(() => Static("ValidatePerformanceStfs", song, "onyx", install.Root, install.Root, 12, "", "")).Message);
+                Assert.Contains("wrong Title ID: 41560840", Assert.Throws<InvalidDataException>(() => Static("ValidatePerformanceStfs", other, "onyx", install.Root, install.Root, 12, "", "")).Message);
             }
         }
     }
