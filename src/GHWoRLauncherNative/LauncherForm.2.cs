@@ -121,7 +121,7 @@ namespace GHWoRLauncherNative
                 if (k.Contains("whammy")) return 100;
                 if (k.Contains("strum_up") || k.EndsWith("_up_vk")) return 110;
                 if (k.Contains("strum_down") || k.EndsWith("_down_vk")) return 120;
-                if (k.Contains("star") || k.Contains("tilt")) return 130;
+                if ((k.Contains("star") && !k.Contains("start")) || k.Contains("tilt")) return 130;
             }
             if (k.Contains("start")) return 200;
             if (k.Contains("back")) return 210;
