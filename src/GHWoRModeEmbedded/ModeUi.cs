@@ -209,7 +209,7 @@ namespace GHWoRModeEmbedded
                 string recovery = "";
                 try
                 {
-                    for (int r = touched.Count - 1; r >= 0; r--) if (originalBytes[r] != null) WriteAtomic(touched[r], originalBytes[r]);
+                    for (int r = touched.Count - 1; r >= 0; r--) if (originalBytes[r] != null) WriteAtomic(touched[r], originalBytes[r]); else if (File.Exists(touched[r])) File.Delete(touched[r]);
                 }
                 catch (Exception restoreEx) { recovery = "ALERTA: reversión incompleta: " + restoreEx.Message + ". "; }
                 SetGraphicsCheck(GfxInstalled());
