@@ -148,6 +148,7 @@ namespace GHWoRLauncherNative
 
             Label hint = L(T("Laboratorio de opciones reales del runtime. Cambiá UNA cosa por prueba y reiniciá el juego. Audio/XMA queda fuera de esta pestaña a propósito.", "Real runtime option test lab. Change ONE thing per test and restart the game. Audio/XMA is intentionally not exposed here."), 18, 12, 920);
             hint.Height = 38;
+            page.Controls.Add(hint);
 
             SectionPanel pacing = new SectionPanel();
             pacing.Caption = T("Presentación / sincronización", "Presentation / synchronization");
