@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using GHWoRLauncherNative;
 using Xunit;
@@ -152,12 +151,6 @@ namespace GHMetallicaLauncher.Tests
             }
         }
 
-        static object Static(string name, params object[] args)
-        {
-            try { return typeof(LauncherForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); }
-            catch (TargetInvocationException ex) { throw ex.InnerException; }
-        }
-
         [Fact]
         public void Performance_import_takes_only_a_41560830_package_and_checks_its_file_table()
         {
@@ -165,9 +158,9 @@ namespace GHMetallicaLauncher.Tests
             {
                 string song = Packages.Write(Path.Combine(install.Root, "out", "song"), 0x41560830u, "Song", Packages.File("cmanifest_1.pak.xen", new byte[1]));
                 string other = Packages.Write(Path.Combine(install.Root, "out", "other"), 0x41560840u, "Other", Packages.Song(12));
-                Assert.Equal(song, Static("FindWoRBuildCandidate", install.Root));
-                Assert.Contains("missing cdl12.pak.xen", Assert.Throws<InvalidDataException>(() => Static("ValidatePerformanceStfs", song, "onyx", install.Root, install.Root, 12, "", "")).Message);
-                Assert.Contains("wrong Title ID: 41560840", Assert.Throws<InvalidDataException>(() => Static("ValidatePerformanceStfs", other, "onyx", install.Root, install.Root, 12, "", "")).Message);
+                Assert.Equal(song, typeof(LauncherForm).CallStatic("FindWoRBuildCandidate", install.Root));
+                Assert.Contains("missing cdl12.pak.xen", Assert.Throws<InvalidDataException>(() => typeof(LauncherForm).CallStatic("ValidatePerformanceStfs", song, "onyx", install.Root, install.Root, 12, "", "")).Message);
+                Assert.Contains("wrong Title ID: 41560840", Assert.Throws<InvalidDataException>(() => typeof(LauncherForm).CallStatic("ValidatePerformanceStfs", other, "onyx", install.Root, install.Root, 12, "", "")).Message);
             }
         }
     }

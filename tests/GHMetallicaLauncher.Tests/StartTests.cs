@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using GHWoRLauncherNative;
 using Xunit;
@@ -48,7 +47,7 @@ namespace GHMetallicaLauncher.Tests
             // The name shown on the tab comes without a trailing comment.
             string commented = Path.Combine(window.User, "commented.toml");
             File.WriteAllText(commented, "user_profile_name = \"Lars\" # drums\n");
-            Assert.Equal("Lars", typeof(GHWoRProfileR3.ProfileExtension).GetMethod("GetNameFromToml", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { commented }));
+            Assert.Equal("Lars", typeof(GHWoRProfileR3.ProfileExtension).CallStatic("GetNameFromToml", commented));
         }
     
         [Fact]

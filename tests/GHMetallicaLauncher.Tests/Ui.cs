@@ -124,5 +124,11 @@ namespace GHMetallicaLauncher.Tests
                 throw inner;
             }
         }
+
+        public static object CallStatic(this Type type, string name, params object[] args)
+        {
+            try { return type.GetMethod(name, Any).Invoke(null, args); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
     }
 }
