@@ -17,7 +17,7 @@ namespace GHWoRLauncherNative
     /// </summary>
     static class CustomCacheV31
     {
-        const uint CacheTitleId = 0x41560830u;
+        internal const uint CacheTitleId = 0x41560830u;
         const uint LastEntryKey = 0x2CB3EF3Bu; // QBKey(".last")
 
         internal sealed class BuildResult

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace GHWoRLauncherNative
@@ -12,54 +15,54 @@ namespace GHWoRLauncherNative
         {
             // Validation requires the repacked file to exist, carry the expected Title ID, and
             // list both the song's cdl PAK and a cmanifest PAK in its file table.
-            if (!System.IO.File.Exists(candidate)) throw new System.IO.FileNotFoundException("Final performance STFS was not created.", candidate);
+            if (!File.Exists(candidate)) throw new FileNotFoundException("Final performance STFS was not created.", candidate);
             using (WoRStfsCacheReader reader = new WoRStfsCacheReader(candidate))
             {
-                if (reader.TitleId != 0x41560830u) throw new System.IO.InvalidDataException("Final performance STFS has the wrong Title ID: " + reader.TitleId.ToString("X8"));
-                System.Collections.Generic.Dictionary<string, byte[]> metadata = reader.ExtractCacheMetadata();
-                string expectedCdl = "cdl" + dlcId.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".pak.xen";
+                if (reader.TitleId != CustomCacheV31.CacheTitleId) throw new InvalidDataException("Final performance STFS has the wrong Title ID: " + reader.TitleId.ToString("X8"));
+                Dictionary<string, byte[]> metadata = reader.ExtractCacheMetadata();
+                string expectedCdl = "cdl" + dlcId.ToString(CultureInfo.InvariantCulture) + ".pak.xen";
                 // File-table names are compared without regard to case, so CDL12.PAK.XEN also
                 // satisfies the check.
-                bool hasCdl = System.Linq.Enumerable.Any(metadata.Keys, delegate(string x) { return string.Equals(x, expectedCdl, System.StringComparison.OrdinalIgnoreCase); });
+                bool hasCdl = metadata.Keys.Any(x => string.Equals(x, expectedCdl, StringComparison.OrdinalIgnoreCase));
                 // Any hexadecimal id satisfies the cmanifest check. Only its presence is required,
                 // not a specific value.
-                bool hasCmanifest = System.Linq.Enumerable.Any(metadata.Keys, delegate(string x) { return System.Text.RegularExpressions.Regex.IsMatch(x, @"^cmanifest_[0-9A-Fa-f]+\.pak\.xen$", System.Text.RegularExpressions.RegexOptions.CultureInvariant); });
-                if (!hasCdl) throw new System.IO.InvalidDataException("Final STFS file table is invalid or missing " + expectedCdl + ".");
-                if (!hasCmanifest) throw new System.IO.InvalidDataException("Final STFS file table is invalid or missing cmanifest_<id>.pak.xen.");
+                bool hasCmanifest = metadata.Keys.Any(x => Regex.IsMatch(x, @"^cmanifest_[0-9A-Fa-f]+\.pak\.xen$", RegexOptions.CultureInvariant));
+                if (!hasCdl) throw new InvalidDataException("Final STFS file table is invalid or missing " + expectedCdl + ".");
+                if (!hasCmanifest) throw new InvalidDataException("Final STFS file table is invalid or missing cmanifest_<id>.pak.xen.");
             }
             // Extracting the finished STFS again and hashing the song PAK shows that repacking
             // kept the injected bytes. The folder is cleared first so files left by an earlier run
             // cannot satisfy the name check or the hash lookup.
-            string roundTrip = System.IO.Path.Combine(work, "roundtrip-verify");
-            if (System.IO.Directory.Exists(roundTrip)) System.IO.Directory.Delete(roundTrip, true);
-            System.IO.Directory.CreateDirectory(roundTrip);
+            string roundTrip = Path.Combine(work, "roundtrip-verify");
+            if (Directory.Exists(roundTrip)) Directory.Delete(roundTrip, true);
+            Directory.CreateDirectory(roundTrip);
             logText += "=== STAGE 8B: STFS ROUND-TRIP VALIDATION ===" + "\r\n";
             logText += CustomCacheV31.RunOnyx(onyx, "extract " + CustomCacheV31.QuoteArg(candidate) + " --to " + CustomCacheV31.QuoteArg(roundTrip), onyxWork);
             logText += "\r\n";
             ValidateStfsRepackInputNames(roundTrip);
             string actualPakSha = Sha256File(FindExtractedSongPak(roundTrip, dlcId));
-            if (!string.Equals(actualPakSha, expectedPakSha256, System.StringComparison.OrdinalIgnoreCase)) throw new System.IO.InvalidDataException("Final STFS round-trip changed the injected performance PAK. Expected " + expectedPakSha256 + " but got " + actualPakSha + ".");
-            if (System.IO.Directory.GetFiles(roundTrip, "*.onyx-original*", System.IO.SearchOption.AllDirectories).Length != 0) throw new System.IO.InvalidDataException("Diagnostic backup leaked into the final STFS package.");
+            if (!string.Equals(actualPakSha, expectedPakSha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Final STFS round-trip changed the injected performance PAK. Expected " + expectedPakSha256 + " but got " + actualPakSha + ".");
+            if (Directory.GetFiles(roundTrip, "*.onyx-original*", SearchOption.AllDirectories).Length != 0) throw new InvalidDataException("Diagnostic backup leaked into the final STFS package.");
             logText += "Title ID: 41560830" + "\r\n";
             logText += "File-table metadata: cdl + cmanifest OK" + "\r\n";
             logText += "Injected performance PAK round-trip SHA256: " + actualPakSha + "\r\n";
             logText += "No diagnostic backup inside STFS: OK" + "\r\n\r\n";
         }
-        private System.Collections.Generic.List<string> FindOlderPerformancePackagesForDlc(string destDir, string currentDestination, int dlcId)
+        private List<string> FindOlderPerformancePackagesForDlc(string destDir, string currentDestination, int dlcId)
         {
             List<string> olderPaths = new List<string>();
-            if (!System.IO.Directory.Exists(destDir)) return olderPaths;
+            if (!Directory.Exists(destDir)) return olderPaths;
             // The lookarounds make cdl<id> match as a whole token. For dlcId 12, "cdl12" and
             // "(CDL12)" match, but "cdl123" and "xcdl12" do not.
-            string cdlRegex = @"(?i)(?<![A-Za-z0-9])cdl" + dlcId.ToString(System.Globalization.CultureInfo.InvariantCulture) + @"(?![0-9])";
-            foreach (string existing in System.IO.Directory.GetFiles(destDir, "ghm_perf_*_ghwor", System.IO.SearchOption.TopDirectoryOnly))
+            string cdlRegex = @"(?i)(?<![A-Za-z0-9])cdl" + dlcId.ToString(CultureInfo.InvariantCulture) + @"(?![0-9])";
+            foreach (string existing in Directory.GetFiles(destDir, "ghm_perf_*_ghwor", SearchOption.TopDirectoryOnly))
             {
-                if (string.Equals(System.IO.Path.GetFullPath(existing), System.IO.Path.GetFullPath(currentDestination), System.StringComparison.OrdinalIgnoreCase)) continue;
+                if (string.Equals(Path.GetFullPath(existing), Path.GetFullPath(currentDestination), StringComparison.OrdinalIgnoreCase)) continue;
                 string existingTitle = "";
                 // A package whose title cannot be read is skipped. It is never archived and never
                 // counted as superseded.
                 try { existingTitle = CustomCacheV31.ReadStfsPackageTitle(existing); } catch { continue; }
-                if (System.Text.RegularExpressions.Regex.IsMatch(existingTitle ?? "", cdlRegex, System.Text.RegularExpressions.RegexOptions.CultureInvariant)) olderPaths.Add(existing);
+                if (Regex.IsMatch(existingTitle ?? "", cdlRegex, RegexOptions.CultureInvariant)) olderPaths.Add(existing);
             }
             return olderPaths;
         }
@@ -73,19 +76,19 @@ namespace GHWoRLauncherNative
             List<string> archived = new List<string>();
             if (oldPaths == null || oldPaths.Count == 0) return archived;
             // All packages archived in one call share one folder stamped to the millisecond.
-            string archiveDir = System.IO.Path.Combine(userRoot, "_Launcher_Backups", "AutoCustomImport", "ReplacedPerformance_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff"));
-            System.IO.Directory.CreateDirectory(archiveDir);
+            string archiveDir = Path.Combine(userRoot, "_Launcher_Backups", "AutoCustomImport", "ReplacedPerformance_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff"));
+            Directory.CreateDirectory(archiveDir);
             foreach (string oldPath in oldPaths)
             {
                 try
                 {
-                    if (System.IO.File.Exists(oldPath))
+                    if (File.Exists(oldPath))
                     {
-                        string destination = System.IO.Path.Combine(archiveDir, System.IO.Path.GetFileName(oldPath));
+                        string destination = Path.Combine(archiveDir, Path.GetFileName(oldPath));
                         // A name clash inside the archive folder gets 8 hex characters of a new
                         // GUID appended, so no earlier archive is overwritten.
-                        if (System.IO.File.Exists(destination)) destination = destination + "." + Guid.NewGuid().ToString("N").Substring(0, 8);
-                        System.IO.File.Move(oldPath, destination);
+                        if (File.Exists(destination)) destination = destination + "." + Guid.NewGuid().ToString("N").Substring(0, 8);
+                        File.Move(oldPath, destination);
                         archived.Add(destination);
                         logText += "Archived superseded performance package: " + oldPath + " -> " + destination + "\r\n";
                     }
@@ -97,7 +100,7 @@ namespace GHWoRLauncherNative
             }
             return archived;
         }
-private void ImportAnimatedCustom()
+        private void ImportAnimatedCustom()
         {
             using (OpenFileDialog open = new OpenFileDialog())
             {
@@ -109,7 +112,7 @@ private void ImportAnimatedCustom()
 
                 string sourcePath = open.FileName;
                 string userRoot = UserRoot();
-                string work = System.IO.Path.Combine(CustomCacheV31.LauncherLocalRoot("AutoCustomImport"),
+                string work = Path.Combine(CustomCacheV31.LauncherLocalRoot("AutoCustomImport"),
                     DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + Guid.NewGuid().ToString("N").Substring(0, 8));
                 string logText = "";
                 Cursor oldCursor = Cursor;
@@ -119,26 +122,26 @@ private void ImportAnimatedCustom()
                 Application.DoEvents();
                 try
                 {
-                    if (!System.IO.File.Exists(sourcePath)) throw new System.IO.FileNotFoundException("The selected custom does not exist.", sourcePath);
-                    System.IO.Directory.CreateDirectory(work);
-                    string project = System.IO.Path.Combine(work, "project");
-                    string baseline = System.IO.Path.Combine(work, "baseline");
-                    string rich = System.IO.Path.Combine(work, "rich");
-                    string honeycombWork = System.IO.Path.Combine(work, "honeycomb-song");
-                    string extracted = System.IO.Path.Combine(work, "stfs-extracted");
-                    string final = System.IO.Path.Combine(work, "final");
-                    System.IO.Directory.CreateDirectory(baseline);
-                    System.IO.Directory.CreateDirectory(rich);
-                    System.IO.Directory.CreateDirectory(honeycombWork);
-                    System.IO.Directory.CreateDirectory(final);
+                    if (!File.Exists(sourcePath)) throw new FileNotFoundException("The selected custom does not exist.", sourcePath);
+                    Directory.CreateDirectory(work);
+                    string project = Path.Combine(work, "project");
+                    string baseline = Path.Combine(work, "baseline");
+                    string rich = Path.Combine(work, "rich");
+                    string honeycombWork = Path.Combine(work, "honeycomb-song");
+                    string extracted = Path.Combine(work, "stfs-extracted");
+                    string final = Path.Combine(work, "final");
+                    Directory.CreateDirectory(baseline);
+                    Directory.CreateDirectory(rich);
+                    Directory.CreateDirectory(honeycombWork);
+                    Directory.CreateDirectory(final);
 
-                    string buildBase = System.IO.Path.Combine(baseline, "ghworlive");
-                    string buildRich = System.IO.Path.Combine(rich, "ghworlive");
-                    string buildFinal = System.IO.Path.Combine(final, "ghworlive");
+                    string buildBase = Path.Combine(baseline, "ghworlive");
+                    string buildRich = Path.Combine(rich, "ghworlive");
+                    string buildFinal = Path.Combine(final, "ghworlive");
                     string onyx = CustomCacheV31.PrepareInternalOnyx(userRoot);
-                    string onyxDir = System.IO.Path.GetDirectoryName(onyx);
+                    string onyxDir = Path.GetDirectoryName(onyx);
                     string honeycomb = CustomCacheV31.PrepareInternalHoneycomb(userRoot);
-                    string toolkitDir = System.IO.Path.GetDirectoryName(honeycomb);
+                    string toolkitDir = Path.GetDirectoryName(honeycomb);
                     // The source hash is taken before any tool runs and is passed into the
                     // Honeycomb song.ini.
                     string sourceHash = Sha256File(sourcePath);
@@ -164,21 +167,21 @@ private void ImportAnimatedCustom()
                     FindWoRBuildCandidate(baseline);
 
                     string midiPath = FindPerformanceMidi(project);
-                    string noteScript = System.IO.Path.Combine(honeycombWork, "notes.mid");
+                    string noteScript = Path.Combine(honeycombWork, "notes.mid");
                     NormalizeVenueTracksForHoneycomb(midiPath, noteScript, ref logText);
                     // Honeycomb is used only to produce the PAK, so silent audio is enough. The
                     // final audio still comes from the Onyx build.
-                    WriteSilentPerformanceWav(System.IO.Path.Combine(honeycombWork, "song.wav"));
+                    WriteSilentPerformanceWav(Path.Combine(honeycombWork, "song.wav"));
                     string vocalGender = DetectVocalGender(importedYml);
                     WriteHoneycombSongIni(honeycombWork, sourceHash, vocalGender);
 
-                    // FIX4: cameras and lights stay active; WoR body loops remain disabled while the V36 remap is validated.
+                    // Cameras and lights stay active; WoR body loops remain disabled while the camera remap is validated.
                     int durationMs = GetWavDurationMilliseconds(FindEverythingWav(project));
                     string customPerfOverride = null;
                     logText += "=== NATIVE DIRECTOR A/B ISOLATION ===\r\n";
                     logText += "CAMERAS + LIGHTSHOW: ENABLED\r\n";
                     logText += "WoR Band_PlayLoop / perf_override.q: DISABLED WHILE CAMERA MAPPING IS VALIDATED\r\n";
-                    logText += "Song duration guide: " + durationMs.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ms\r\n\r\n";
+                    logText += "Song duration guide: " + durationMs.ToString(CultureInfo.InvariantCulture) + " ms\r\n\r\n";
                     SetPerformanceImportStage(oldTitle, "[3/9] Generando cámaras y luces...");
                     logText += "=== STAGE 3: NATIVE DIRECTOR + HONEYCOMB / GH-TOOLKIT ===" + "\r\n";
                     logText += "Source MIDI: " + midiPath + "\r\n";
@@ -194,7 +197,7 @@ private void ImportAnimatedCustom()
                     int dlcId;
                     string performancePak = FindHoneycombSongPak(honeycombWork, out dlcId);
                     logText += "Honeycomb performance PAK: " + performancePak + "\r\n";
-                    logText += "Honeycomb DLC ID: " + dlcId.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\r\n\r\n";
+                    logText += "Honeycomb DLC ID: " + dlcId.ToString(CultureInfo.InvariantCulture) + "\r\n\r\n";
 
                     SetPerformanceImportStage(oldTitle, "[4/9] Preparando canción para WoR...");
                     logText += "=== STAGE 4: ALIGN ONYX song-id/cdl ===\r\n";
@@ -203,8 +206,8 @@ private void ImportAnimatedCustom()
                     // look for that ID, so the PAK injected at stage 7 and the STFS file table
                     // only line up if this step runs first.
                     SetWoRYamlSongId(importedYml, worTarget, dlcId);
-                    logText += "song-id: " + dlcId.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\r\n";
-                    logText += "cdl: " + dlcId.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\r\n\r\n";
+                    logText += "song-id: " + dlcId.ToString(CultureInfo.InvariantCulture) + "\r\n";
+                    logText += "cdl: " + dlcId.ToString(CultureInfo.InvariantCulture) + "\r\n\r\n";
 
                     SetPerformanceImportStage(oldTitle, "[5/9] Compilando contenido...");
                     logText += "=== STAGE 5: ONYX RICH-BASE BUILD ===" + "\r\n";
@@ -217,14 +220,14 @@ private void ImportAnimatedCustom()
                     logText += CustomCacheV31.RunOnyx(onyx, "extract " + CustomCacheV31.QuoteArg(baseCandidate) + " --to " + CustomCacheV31.QuoteArg(extracted), onyxDir);
                     logText += "\r\n";
                     string onyxPak = FindExtractedSongPak(extracted, dlcId);
-                    string diagnosticsDir = System.IO.Path.Combine(work, "diagnostics");
-                    System.IO.Directory.CreateDirectory(diagnosticsDir);
-                    string backupPak = System.IO.Path.Combine(diagnosticsDir, "onyx-original-song.pak.xen");
+                    string diagnosticsDir = Path.Combine(work, "diagnostics");
+                    Directory.CreateDirectory(diagnosticsDir);
+                    string backupPak = Path.Combine(diagnosticsDir, "onyx-original-song.pak.xen");
                     // The Onyx PAK is backed up under diagnostics rather than beside itself, so
                     // the stage 8 repack of the extracted folder cannot pick it up.
                     // ValidatePerformanceStfs also rejects any *.onyx-original* file found after
                     // the round trip.
-                    System.IO.File.Copy(onyxPak, backupPak, true);
+                    File.Copy(onyxPak, backupPak, true);
 
                     SetPerformanceImportStage(oldTitle, "[7/9] Integrando performance...");
                     logText += "=== STAGE 7: PERFORMANCE PAK INJECT ===\r\n";
@@ -235,7 +238,7 @@ private void ImportAnimatedCustom()
                     // the Onyx PAK keeps its path and name inside the extracted tree, and only its
                     // bytes are replaced. The hash taken next is the one the round-trip check in
                     // ValidatePerformanceStfs compares against.
-                    System.IO.File.Copy(performancePak, onyxPak, true);
+                    File.Copy(performancePak, onyxPak, true);
                     string finalPakSha = Sha256File(onyxPak);
                     logText += "Injected SHA256: " + finalPakSha + "\r\n\r\n";
                     ValidateStfsRepackInputNames(extracted);
@@ -252,40 +255,40 @@ private void ImportAnimatedCustom()
                     // 3f9a0c12d4e7 installs as ghm_perf_3f9a0c12d4e7_ghwor. An existing file with
                     // that name therefore holds an identical build.
                     string destinationName = "ghm_perf_" + packageHash.Substring(0, 12).ToLowerInvariant() + "_ghwor";
-                    string destDir = System.IO.Path.Combine(ContentRoot(), "41560830", "00000002");
-                    string destination = System.IO.Path.Combine(destDir, destinationName);
+                    string destDir = Path.Combine(ContentRoot(), "41560830", "00000002");
+                    string destination = Path.Combine(destDir, destinationName);
 
-                    System.IO.Directory.CreateDirectory(destDir);
+                    Directory.CreateDirectory(destDir);
                     string packageTitle = "";
                     // If the title cannot be read it stays empty, and the success message leaves
                     // that line out.
                     try { packageTitle = CustomCacheV31.ReadStfsPackageTitle(stfsCandidate); } catch { }
                     string backup = "";
-                    bool hadPrevious = System.IO.File.Exists(destination);
+                    bool hadPrevious = File.Exists(destination);
                     if (hadPrevious)
                     {
-                        string backupDir = System.IO.Path.Combine(userRoot, "_Launcher_Backups", "AutoCustomImport", DateTime.Now.ToString("yyyyMMdd_HHmmss_fff"));
-                        System.IO.Directory.CreateDirectory(backupDir);
-                        backup = System.IO.Path.Combine(backupDir, destinationName);
-                        System.IO.File.Copy(destination, backup, true);
+                        string backupDir = Path.Combine(userRoot, "_Launcher_Backups", "AutoCustomImport", DateTime.Now.ToString("yyyyMMdd_HHmmss_fff"));
+                        Directory.CreateDirectory(backupDir);
+                        backup = Path.Combine(backupDir, destinationName);
+                        File.Copy(destination, backup, true);
                     }
                     // The package is first copied under a unique .incoming name and hash-checked,
                     // so the real destination never holds a partial copy. The old file is deleted
                     // before the move because File.Move throws when the target exists.
                     string incoming = destination + ".incoming." + Guid.NewGuid().ToString("N");
-                    System.IO.File.Copy(stfsCandidate, incoming, true);
-                    if (!string.Equals(Sha256File(stfsCandidate), Sha256File(incoming), System.StringComparison.OrdinalIgnoreCase))
+                    File.Copy(stfsCandidate, incoming, true);
+                    if (!string.Equals(Sha256File(stfsCandidate), Sha256File(incoming), StringComparison.OrdinalIgnoreCase))
                     {
-                        System.IO.File.Delete(incoming);
-                        throw new System.IO.IOException("The GH:WoR performance package failed the post-copy SHA256 check.");
+                        File.Delete(incoming);
+                        throw new IOException("The GH:WoR performance package failed the post-copy SHA256 check.");
                     }
-                    if (System.IO.File.Exists(destination)) System.IO.File.Delete(destination);
-                    System.IO.File.Move(incoming, destination);
+                    if (File.Exists(destination)) File.Delete(destination);
+                    File.Move(incoming, destination);
                     // Older packages are searched for only after the new file is in place, and the
                     // new path is excluded by full path, so the package just installed is never
                     // matched as superseded.
                     List<string> replacedOld = FindOlderPerformancePackagesForDlc(destDir, destination, dlcId);
-                    HashSet<string> supersededPackageNames = new HashSet<string>(replacedOld.Select(System.IO.Path.GetFileName), StringComparer.OrdinalIgnoreCase);
+                    HashSet<string> supersededPackageNames = new HashSet<string>(replacedOld.Select(Path.GetFileName), StringComparer.OrdinalIgnoreCase);
 
                     var beforeRegister = ReadCustomRegistry();
                     int removedMissingBeforeThis = 0;
@@ -306,13 +309,13 @@ private void ImportAnimatedCustom()
                         logText += "Package: " + destination + "\r\n";
                         logText += "SHA256: " + packageHash + "\r\n";
                         logText += "Display title: " + packageTitle + "\r\n";
-                        logText += "DLC ID aligned to Honeycomb: " + dlcId.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\r\n";
+                        logText += "DLC ID aligned to Honeycomb: " + dlcId.ToString(CultureInfo.InvariantCulture) + "\r\n";
                         logText += "Cache: " + cacheResult.Message + "\r\n";
-                        logText += "Stale registry entries removed before cache rebuild: " + removedMissingBeforeThis.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\r\n";
+                        logText += "Stale registry entries removed before cache rebuild: " + removedMissingBeforeThis.ToString(CultureInfo.InvariantCulture) + "\r\n";
                         // Archiving happens after the cache rebuild, so the rollback below never
                         // has to move superseded packages back.
                         List<string> archivedOld = ArchiveOlderPerformancePackages(replacedOld, userRoot, ref logText);
-                        logText += "Superseded same-song performance packages archived: " + archivedOld.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\r\n";
+                        logText += "Superseded same-song performance packages archived: " + archivedOld.Count.ToString(CultureInfo.InvariantCulture) + "\r\n";
                         logText += "\r\n";
                         logText += "PERFORMANCE v36 FIX4: RB3 camera CUT TIMING preserved, note IDs remapped to GH-Toolkit's safe WoR camera cycle; LIGHTSHOW active; custom WoR Band_PlayLoop body pools still disabled." + "\r\n";
                         logText += "Exact phoneme-by-phoneme lipsync requires compatible facial/SKA data and is not fabricated from vocal pitch notes alone." + "\r\n";
@@ -322,11 +325,11 @@ private void ImportAnimatedCustom()
                               "Done. The custom was converted and installed with performance, cameras and lighting, and the cache was updated.\r\n\r\n") +
                             (string.IsNullOrWhiteSpace(packageTitle) ? "" : packageTitle + "\r\n") +
                             destinationName + "\r\n\r\n" + cacheResult.Message +
-                            (removedMissingBeforeThis > 0 ? T("\r\n\r\nTambién limpié " + removedMissingBeforeThis.ToString(System.Globalization.CultureInfo.InvariantCulture) + " registro(s) viejo(s) cuyo archivo ya no existía.", "\r\n\r\nI also removed " + removedMissingBeforeThis.ToString(System.Globalization.CultureInfo.InvariantCulture) + " stale registration(s) whose content file no longer existed.") : ""),
+                            (removedMissingBeforeThis > 0 ? T("\r\n\r\nTambién limpié " + removedMissingBeforeThis.ToString(CultureInfo.InvariantCulture) + " registro(s) viejo(s) cuyo archivo ya no existía.", "\r\n\r\nI also removed " + removedMissingBeforeThis.ToString(CultureInfo.InvariantCulture) + " stale registration(s) whose content file no longer existed.") : ""),
                             T("Custom con performance instalada", "Performance custom installed"), MessageBoxButtons.OK, MessageBoxIcon.Information);
                         // The work folder is deleted only on success. On failure it stays and its
                         // path is shown to the user as the diagnostic folder.
-                        try { System.IO.Directory.Delete(work, true); } catch { }
+                        try { Directory.Delete(work, true); } catch { }
                     }
                     catch
                     {
@@ -338,8 +341,8 @@ private void ImportAnimatedCustom()
                         MarkCustomCacheDirty();
                         try
                         {
-                            if (System.IO.File.Exists(destination)) System.IO.File.Delete(destination);
-                            if (hadPrevious && !string.IsNullOrWhiteSpace(backup) && System.IO.File.Exists(backup)) System.IO.File.Copy(backup, destination, true);
+                            if (File.Exists(destination)) File.Delete(destination);
+                            if (hadPrevious && !string.IsNullOrWhiteSpace(backup) && File.Exists(backup)) File.Copy(backup, destination, true);
                         }
                         catch { }
                         throw;
@@ -367,7 +370,7 @@ private void ImportAnimatedCustom()
                 }
             }
         }
-private void RegisterSelectedAsCustom()
+        private void RegisterSelectedAsCustom()
         {
             List<DlcCandidate> selectedItems = GetSelectedContents();
             if (selectedItems.Count == 0)
@@ -396,7 +399,7 @@ private void RegisterSelectedAsCustom()
                     continue;
                 }
                 // A package can be a file or a folder, and either counts as present.
-                if (!System.IO.File.Exists(item.PackagePath) && !System.IO.Directory.Exists(item.PackagePath))
+                if (!File.Exists(item.PackagePath) && !Directory.Exists(item.PackagePath))
                 {
                     missingCount++;
                     continue;
@@ -421,19 +424,19 @@ private void RegisterSelectedAsCustom()
             // The preview lists at most 12 names. With 15 pending items it shows 12 lines and then
             // "... +3".
             int previewCount = Math.Min(12, pending.Count);
-            for (int preview_index = 0; preview_index < previewCount; preview_index++)
+            for (int i = 0; i < previewCount; i++)
             {
-                DlcCandidate candidate = pending[preview_index];
+                DlcCandidate candidate = pending[i];
                 preview.Append("\r\n• ");
                 preview.Append(GetContentDisplayName(candidate.PackagePath, candidate.PackageName));
             }
-            if (pending.Count > previewCount) preview.Append("\r\n• ... +" + (pending.Count - previewCount).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            if (pending.Count > previewCount) preview.Append("\r\n• ... +" + (pending.Count - previewCount).ToString(CultureInfo.InvariantCulture));
 
             if (GHWoRWorSkin.WorBox.Show(this,
-                T("¿Registrar " + pending.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + " CUSTOM(S)?\r\n" +
+                T("¿Registrar " + pending.Count.ToString(CultureInfo.InvariantCulture) + " CUSTOM(S)?\r\n" +
                   preview.ToString() + "\r\n\r\n" +
                   "El cache se genera UNA sola vez al terminar el lote. Seleccioná únicamente canciones custom; los DLC oficiales NO deben registrarse.",
-                  "Register " + pending.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + " CUSTOM(S)?\r\n" +
+                  "Register " + pending.Count.ToString(CultureInfo.InvariantCulture) + " CUSTOM(S)?\r\n" +
                   preview.ToString() + "\r\n\r\n" +
                   "The cache is rebuilt ONCE after the whole batch. Select custom songs only; official DLC must NOT be registered."),
                 T("Registrar customs en lote", "Batch register customs"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
@@ -463,11 +466,11 @@ private void RegisterSelectedAsCustom()
                 CustomCacheBuildResult result = RebuildCustomCacheCore(true);
                 StringBuilder msg = new StringBuilder();
                 msg.Append(T("Customs agregadas: ", "Customs added: "));
-                msg.Append(added.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                if (alreadyCount > 0) msg.Append(T("\r\nYa registradas: ", "\r\nAlready registered: ") + alreadyCount.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                if (supportCount > 0) msg.Append(T("\r\nSoporte/cache ignorados: ", "\r\nSupport/cache skipped: ") + supportCount.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                if (missingCount > 0) msg.Append(T("\r\nNo encontrados: ", "\r\nMissing: ") + missingCount.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                if (removedMissing > 0) msg.Append(T("\r\nRegistros viejos limpiados: ", "\r\nStale registrations removed: ") + removedMissing.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                msg.Append(added.Count.ToString(CultureInfo.InvariantCulture));
+                if (alreadyCount > 0) msg.Append(T("\r\nYa registradas: ", "\r\nAlready registered: ") + alreadyCount.ToString(CultureInfo.InvariantCulture));
+                if (supportCount > 0) msg.Append(T("\r\nSoporte/cache ignorados: ", "\r\nSupport/cache skipped: ") + supportCount.ToString(CultureInfo.InvariantCulture));
+                if (missingCount > 0) msg.Append(T("\r\nNo encontrados: ", "\r\nMissing: ") + missingCount.ToString(CultureInfo.InvariantCulture));
+                if (removedMissing > 0) msg.Append(T("\r\nRegistros viejos limpiados: ", "\r\nStale registrations removed: ") + removedMissing.ToString(CultureInfo.InvariantCulture));
                 msg.Append(T("\r\n\r\nCache generado una sola vez para todo el lote.\r\n\r\n", "\r\n\r\nCache rebuilt once for the entire batch.\r\n\r\n"));
                 msg.Append(result.Message);
                 GHWoRWorSkin.WorBox.Show(this, msg.ToString(), T("Customs registradas", "Customs registered"), MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -510,8 +513,8 @@ private void RegisterSelectedAsCustom()
                 }
                 // Every other entry whose file or folder no longer exists is also dropped from the
                 // rewritten registry. The selected entry is removed even if its file is gone.
-                string itemPath = System.IO.Path.Combine(ContentRoot(), item.TitleId, "00000002", item.PackageName);
-                if (!System.IO.File.Exists(itemPath) && !System.IO.Directory.Exists(itemPath))
+                string itemPath = Path.Combine(ContentRoot(), item.TitleId, "00000002", item.PackageName);
+                if (!File.Exists(itemPath) && !Directory.Exists(itemPath))
                 {
                     staleMissingRemoved++;
                     continue;
@@ -535,8 +538,8 @@ private void RegisterSelectedAsCustom()
                 MarkCustomCacheDirty();
                 CustomCacheBuildResult result = RebuildCustomCacheCore(true);
                 string staleMsg = staleMissingRemoved > 0 ?
-                    T("\r\n\r\nAdemás limpié " + staleMissingRemoved.ToString(System.Globalization.CultureInfo.InvariantCulture) + " registro(s) viejo(s) cuyo archivo ya no existía.",
-                      "\r\n\r\nI also removed " + staleMissingRemoved.ToString(System.Globalization.CultureInfo.InvariantCulture) + " stale registration(s) whose content file no longer existed.") : "";
+                    T("\r\n\r\nAdemás limpié " + staleMissingRemoved.ToString(CultureInfo.InvariantCulture) + " registro(s) viejo(s) cuyo archivo ya no existía.",
+                      "\r\n\r\nI also removed " + staleMissingRemoved.ToString(CultureInfo.InvariantCulture) + " stale registration(s) whose content file no longer existed.") : "";
                 GHWoRWorSkin.WorBox.Show(this,
                     T("Custom quitada del registro. El archivo/DLC NO fue borrado.\r\n\r\n", "Custom removed from the registry. The content file was NOT deleted.\r\n\r\n") + result.Message + staleMsg,
                     T("Quitar registro custom", "Unregister custom"), MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -557,7 +560,7 @@ private void RegisterSelectedAsCustom()
         {
             string registry = CustomRegistryPath();
             // An empty registry is written first so Notepad always opens an existing file.
-            if (!System.IO.File.Exists(registry)) WriteCustomRegistry(new List<RegisteredCustom>());
+            if (!File.Exists(registry)) WriteCustomRegistry(new List<RegisteredCustom>());
             System.Diagnostics.Process.Start("notepad.exe", registry);
         }
     }

@@ -410,23 +410,23 @@ namespace GHWoRLauncherNative
                     return r;
                 }
 
-                var v31 = CustomCacheV31.Build(root, UserRoot(), outPath, sourceEntries, missingSupport);
-                r.CustomPackages = v31.MetadataPackages;
-                r.SongCount = v31.Songs;
+                var built = CustomCacheV31.Build(root, UserRoot(), outPath, sourceEntries, missingSupport);
+                r.CustomPackages = built.MetadataPackages;
+                r.SongCount = built.Songs;
                 // These counts mirror what IsUsableGeneratedCustomCache accepts: one cmanifest and
                 // two cdl files (cdl plus cdl_text), three entries in all.
-                r.ManifestCount = v31.Songs > 0 ? 1 : 0;
-                r.MetadataCount = v31.Songs > 0 ? 2 : 0;
-                r.Backend = v31.Backend;
-                foreach (string warning in v31.Warnings) r.Warnings.Add(warning);
-                if (v31.Skipped || v31.Songs == 0)
+                r.ManifestCount = built.Songs > 0 ? 1 : 0;
+                r.MetadataCount = built.Songs > 0 ? 2 : 0;
+                r.Backend = built.Backend;
+                foreach (string warning in built.Warnings) r.Warnings.Add(warning);
+                if (built.Skipped || built.Songs == 0)
                 {
                     // A custom cache must contain real custom metadata. If registered customs
                     // could not be extracted, the launcher must never fall back to the official
                     // DLC metadata and present that mixed cache as a custom song.
                     throw new InvalidDataException(T("Hay customs registradas, pero no pude extraer metadata compatible para construir ghwor_custom_cache. Los DLC oficiales no fueron usados. ", "Customs are registered, but compatible metadata could not be extracted to build ghwor_custom_cache. Official DLC were not used. ") + CustomCacheFailureStatus());
                 }
-                if (!v31.Built || !File.Exists(outPath) || !IsUsableGeneratedCustomCache())
+                if (!built.Built || !File.Exists(outPath) || !IsUsableGeneratedCustomCache())
                 {
                     throw new InvalidDataException(T("La generación terminó sin dejar un ghwor_custom_cache LIVE/STFS válido. ", "Generation finished without a valid ghwor_custom_cache LIVE/STFS file. ") + CustomCacheFailureStatus());
                 }
@@ -475,7 +475,7 @@ namespace GHWoRLauncherNative
 
                 using (var reader = new WoRStfsCacheReader(path))
                 {
-                    if (reader.TitleId != 0x41560830u) return false;
+                    if (reader.TitleId != CustomCacheV31.CacheTitleId) return false;
                     var metadata = reader.ExtractCacheMetadata();
 
                     // A custom HAS to show its actual fragments inside Custom Songs.
@@ -655,7 +655,7 @@ namespace GHWoRLauncherNative
             // Order matters because searches return the first hit: the user root comes first, then
             // backups, then sibling installs. Distinct removes only exact path repeats, so backups
             // under the user root are still scanned twice.
-            return Enumerable.ToList(Enumerable.Distinct(list, StringComparer.OrdinalIgnoreCase));
+            return list.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -28,13 +29,13 @@ namespace GHWoRLauncherNative {
                 tempRoot = Path.Combine(Path.GetTempPath(), "GHWoR_ReXGlue_Test_" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(tempRoot);
 
-                var report = new System.Text.StringBuilder();
+                var report = new StringBuilder();
                 report.AppendLine("==================================================");
                 report.AppendLine(" GHWoR - ReXGlue / Xenia Test Lab Report");
                 report.AppendLine("==================================================");
                 report.AppendLine("Timestamp: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz"));
                 report.AppendLine("Launcher: v37 FIX2");
-                report.AppendLine("Stable lab preset: F152ECFCC7BB172CEF58B22820B82E9E653E42F1C95B16F115243257008B8BAC");
+                report.AppendLine("Stable lab preset: " + RexStablePresetId);
                 report.AppendLine("OS: " + Environment.OSVersion.VersionString);
                 report.AppendLine("64-bit OS: " + Environment.Is64BitOperatingSystem);
                 report.AppendLine("Logical processors: " + Environment.ProcessorCount);
@@ -84,7 +85,7 @@ namespace GHWoRLauncherNative {
                 }
                 // With includeBaseDirectory set to false, the report, config and log sit at the
                 // root of the ZIP.
-                System.IO.Compression.ZipFile.CreateFromDirectory(tempRoot, zipPath, System.IO.Compression.CompressionLevel.Optimal, false);
+                ZipFile.CreateFromDirectory(tempRoot, zipPath, CompressionLevel.Optimal, false);
                 try {
                     // Clipboard errors are ignored, so a busy clipboard does not turn a finished
                     // bundle into an error.
@@ -438,7 +439,7 @@ namespace GHWoRLauncherNative {
                 }
                 installed++;
             }
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             if (queued > 0) {
                 sb.Append(T("En cola para el instalador de ReXGlue: ", "Queued for the ReXGlue installer: "));
                 sb.Append(queued);
@@ -510,7 +511,7 @@ namespace GHWoRLauncherNative {
 
                     try {
                         Directory.CreateDirectory(zipTarget);
-                        System.IO.Compression.ZipFile.ExtractToDirectory(zip, zipTarget);
+                        ZipFile.ExtractToDirectory(zip, zipTarget);
                         // Deleting the extracted ZIP keeps the next scan from finding it again.
                         File.Delete(zip);
                         expanded++;
@@ -596,7 +597,7 @@ namespace GHWoRLauncherNative {
                 string temp = Path.Combine(Path.GetTempPath(), "GHWoR_DLC_SELECT_" + Guid.NewGuid().ToString("N"));
                 try {
                     Directory.CreateDirectory(temp);
-                    System.IO.Compression.ZipFile.ExtractToDirectory(dialog.FileName, temp);
+                    ZipFile.ExtractToDirectory(dialog.FileName, temp);
                     ExpandNestedZipArchives(temp);
                     // Collects STFS files anywhere in the extracted tree, including files that
                     // came out of nested ZIPs. Extracted folders without an STFS file are rejected

@@ -1,8 +1,9 @@
 using System; using System.Collections.Generic; using System.IO; using System.Linq;
-using System.Security.Cryptography; using System.Text;
+using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions;
+using System.Globalization; using System.Windows.Forms;
 
 namespace GHWoRLauncherNative {
-    internal sealed partial class LauncherForm : System.Windows.Forms.Form {
+    internal sealed partial class LauncherForm : Form {
 
         /// <summary>
         /// Moves each STFS package under Content to the folder of its embedded title id and returns
@@ -19,15 +20,15 @@ namespace GHWoRLauncherNative {
             foreach (string folder in Directory.GetDirectories(content)) {
                 string candidateTitleId=Path.GetFileName(folder).ToUpperInvariant();
                 // Only folders named with exactly eight hex digits are treated as title folders.
-                if(!System.Text.RegularExpressions.Regex.IsMatch(candidateTitleId,"^[0-9A-F]{8}$")) continue;
+                if(!Regex.IsMatch(candidateTitleId,"^[0-9A-F]{8}$")) continue;
                 string filesRoot=Path.Combine(folder,"00000002");
                 if(!Directory.Exists(filesRoot)) continue;
                 foreach(string file in Directory.GetFiles(filesRoot,"*",SearchOption.TopDirectoryOnly)) {
                     if(!WoRStfsCacheReader.HasStfsMagic(file)) continue;
                     string correctTitleId;
-                    string embeddedDisplayName;
-                    if(!TryReadEmbeddedStfsTitleId(file,out correctTitleId,out embeddedDisplayName)) {
-                        warnings.Add(Path.GetFileName(file)+": "+embeddedDisplayName);
+                    string readError;
+                    if(!TryReadEmbeddedStfsTitleId(file,out correctTitleId,out readError)) {
+                        warnings.Add(Path.GetFileName(file)+": "+readError);
                         continue;
                     }
                     // A package whose embedded title id matches its folder is counted as already
@@ -42,19 +43,19 @@ namespace GHWoRLauncherNative {
                     string batchBackup=Path.Combine(UserRoot(),"_Launcher_Backups",backupBatch,"TitleIdRepair",candidateTitleId,"00000002",Path.GetFileName(file));
                     Directory.CreateDirectory(Path.GetDirectoryName(batchBackup));
                     File.Copy(file,batchBackup,true);
-                    bool items=false;
+                    bool moved=false;
                     if(File.Exists(destination)) {
                         // An identical destination, compared by SHA-256, means the misfiled copy
                         // is a duplicate and is deleted. A differing destination is left alone and
                         // reported as a warning.
                         bool same=string.Equals(Sha256File(file),Sha256File(destination),StringComparison.OrdinalIgnoreCase);
-                        if(same){ File.Delete(file); duplicates++; items=true; }
+                        if(same){ File.Delete(file); duplicates++; moved=true; }
                         else warnings.Add(Path.GetFileName(file)+": "+candidateTitleId+" -> "+correctTitleId+T(" tiene un archivo distinto en destino; no lo moví."," has a different destination file; it was not moved."));
                     } else {
-                        File.Move(file,destination); repaired++; items=true; }
+                        File.Move(file,destination); repaired++; moved=true; }
                     // Headers and the registry are touched only when the package actually left the
                     // wrong folder.
-                    if(!items) continue;
+                    if(!moved) continue;
                     string oldHeader=Path.Combine(folder,"Headers","00000002",Path.GetFileName(file)+".header");
                     if(File.Exists(oldHeader)) {
                         string newHeaderDir=Path.Combine(content,correctTitleId,"Headers","00000002");
@@ -81,16 +82,16 @@ namespace GHWoRLauncherNative {
         private void RepairInstalledTitleIdsInteractive() {
             try {
                 string summary=RepairInstalledTitleIdsCore();
-                GHWoRWorSkin.WorBox.Show(this,summary,T("Reparar Title IDs","Repair Title IDs"),System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Information);
+                GHWoRWorSkin.WorBox.Show(this,summary,T("Reparar Title IDs","Repair Title IDs"),MessageBoxButtons.OK,MessageBoxIcon.Information);
                 RefreshDlc(); RefreshCustom();
-            } catch(Exception ex) { GHWoRWorSkin.WorBox.Show(this,ex.Message,T("Error reparando Title IDs","Error repairing Title IDs"),System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Error); }
+            } catch(Exception ex) { GHWoRWorSkin.WorBox.Show(this,ex.Message,T("Error reparando Title IDs","Error repairing Title IDs"),MessageBoxButtons.OK,MessageBoxIcon.Error); }
         }
 
         private void InstallCustomCache() {
-            using (var dialog=new System.Windows.Forms.OpenFileDialog()) {
+            using (var dialog=new OpenFileDialog()) {
                 dialog.Title=T("Elegí ghwor_custom_cache","Choose ghwor_custom_cache");
                 dialog.Filter=T("Todos los archivos (*.*)|*.*","All files (*.*)|*.*");
-                if(dialog.ShowDialog(this)!=System.Windows.Forms.DialogResult.OK) return;
+                if(dialog.ShowDialog(this)!=DialogResult.OK) return;
                 try {
                     var contentRoot=Path.Combine(ContentRoot(),"41560830","00000002");
                     Directory.CreateDirectory(contentRoot);
@@ -107,9 +108,9 @@ namespace GHWoRLauncherNative {
                     if(Directory.Exists(destination)) Directory.Delete(destination,true);
                     File.Copy(dialog.FileName,destination,true);
                     SetManualCacheOverride();
-                    GHWoRWorSkin.WorBox.Show(this,T("ghm_custom_cache instalado en 41560830\\00000002.\r\n\r\n","ghm_custom_cache installed in 41560830\\00000002.\r\n\r\n")+T("No se inventan aliases ni manifests.","No aliases or manifests are generated."),"Custom cache",System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Information);
+                    GHWoRWorSkin.WorBox.Show(this,T("ghm_custom_cache instalado en 41560830\\00000002.\r\n\r\n","ghm_custom_cache installed in 41560830\\00000002.\r\n\r\n")+T("No se inventan aliases ni manifests.","No aliases or manifests are generated."),"Custom cache",MessageBoxButtons.OK,MessageBoxIcon.Information);
                     RefreshDlc(); RefreshCustom();
-                } catch(Exception ex) { GHWoRWorSkin.WorBox.Show(this,ex.Message,T("Error instalando custom cache","Error installing custom cache"),System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Error); }
+                } catch(Exception ex) { GHWoRWorSkin.WorBox.Show(this,ex.Message,T("Error instalando custom cache","Error installing custom cache"),MessageBoxButtons.OK,MessageBoxIcon.Error); }
             }
         }
 
@@ -135,7 +136,7 @@ namespace GHWoRLauncherNative {
                 string[] parts=line.Split(new[]{'|'},2);
                 if(parts.Length!=2) continue;
                 string titleId=parts[0].Trim().ToUpperInvariant();
-                if(!System.Text.RegularExpressions.Regex.IsMatch(titleId,"^[0-9A-F]{8}$")) continue;
+                if(!Regex.IsMatch(titleId,"^[0-9A-F]{8}$")) continue;
                 string packageName;
                 // Lines whose package name is not valid Base64 are skipped silently rather than
                 // failing the whole read.
@@ -218,7 +219,7 @@ namespace GHWoRLauncherNative {
             packageName=Convert.ToString(rawPackage).Trim();
             // The out values are filled even when this returns false, so callers must check the
             // result.
-            return System.Text.RegularExpressions.Regex.IsMatch(titleId,"^[0-9A-F]{8}$") && packageName.Length>0;
+            return Regex.IsMatch(titleId,"^[0-9A-F]{8}$") && packageName.Length>0;
         }
 
         private List<DlcCandidate> GetSelectedContents() {
@@ -227,13 +228,13 @@ namespace GHWoRLauncherNative {
             var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Rows are processed in grid order rather than selection order, and duplicate
             // title/package pairs are kept once.
-            foreach(System.Windows.Forms.DataGridViewRow row in dlcGrid.SelectedRows.Cast<System.Windows.Forms.DataGridViewRow>().OrderBy(x=>x.Index).ToList()) {
+            foreach(DataGridViewRow row in dlcGrid.SelectedRows.Cast<DataGridViewRow>().OrderBy(x=>x.Index).ToList()) {
                 object rawTitle=row.Cells["TitleId"].Value;
                 object rawPackage=row.Cells["Package"].Value;
                 if(rawTitle==null || rawPackage==null) continue;
                 string titleId=Convert.ToString(rawTitle).Trim().ToUpperInvariant();
                 string packageName=Convert.ToString(rawPackage).Trim();
-                if(!System.Text.RegularExpressions.Regex.IsMatch(titleId,"^[0-9A-F]{8}$") || packageName.Length==0) continue;
+                if(!Regex.IsMatch(titleId,"^[0-9A-F]{8}$") || packageName.Length==0) continue;
                 string key=CustomRegistryKey(titleId,packageName);
                 if(!seen.Add(key)) continue;
                 result.Add(new DlcCandidate{TitleId=titleId,PackageName=packageName,PackagePath=Path.Combine(ContentRoot(),titleId,"00000002",packageName)});
@@ -246,21 +247,21 @@ namespace GHWoRLauncherNative {
             if(title.Length==0) title=(fallback??"").Trim();
             // Drops a leading dlc, bdlc or cdl number prefix plus its whitespace. For example,
             // "dlc123 One (Metallica)" becomes "One (Metallica)" and then "One - Metallica" below.
-            title=System.Text.RegularExpressions.Regex.Replace(title,"^(?:b?dlc|cdl)\\d+\\s+","",System.Text.RegularExpressions.RegexOptions.IgnoreCase|System.Text.RegularExpressions.RegexOptions.CultureInvariant).Trim();
-            var songArtist=System.Text.RegularExpressions.Regex.Match(title,"^(?<song>.+?)\\s+\\((?<artist>[^()]+)\\)$",System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+            title=Regex.Replace(title,"^(?:b?dlc|cdl)\\d+\\s+","",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant).Trim();
+            var songArtist=Regex.Match(title,"^(?<song>.+?)\\s+\\((?<artist>[^()]+)\\)$",RegexOptions.CultureInvariant);
             if(songArtist.Success) {
                 string song=songArtist.Groups["song"].Value.Trim();
                 string artist=songArtist.Groups["artist"].Value.Trim();
                 if(song.Length>0 && artist.Length>0) return song+" - "+artist;
             }
             if(title.IndexOf("_by_",StringComparison.OrdinalIgnoreCase)>=0) {
-                string spaced=System.Text.RegularExpressions.Regex.Replace(title,"_by_"," - ",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                string spaced=Regex.Replace(title,"_by_"," - ",RegexOptions.IgnoreCase);
                 spaced=spaced.Replace('_',' ').Trim();
                 if(spaced.Length>0) return spaced;
             }
             // Underscores become spaces unless the whole title is 12 or more hex digits and
             // underscores, so a name like "A1B2_C3D4_E5F6" stays as it is.
-            if(title.IndexOf('_')>=0 && !System.Text.RegularExpressions.Regex.IsMatch(title,"^[A-Fa-f0-9_]{12,}$",System.Text.RegularExpressions.RegexOptions.CultureInvariant)) title=title.Replace('_',' ').Trim();
+            if(title.IndexOf('_')>=0 && !Regex.IsMatch(title,"^[A-Fa-f0-9_]{12,}$",RegexOptions.CultureInvariant)) title=title.Replace('_',' ').Trim();
             return title.Length>0?title:fallback;
         }
 
@@ -271,7 +272,7 @@ namespace GHWoRLauncherNative {
                 var info=new FileInfo(packagePath);
                 // The cache key includes size and last-write ticks, so a replaced or rewritten
                 // package at the same path is read again.
-                string key=info.FullName+"|"+info.Length.ToString(System.Globalization.CultureInfo.InvariantCulture)+"|"+info.LastWriteTimeUtc.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                string key=info.FullName+"|"+info.Length.ToString(CultureInfo.InvariantCulture)+"|"+info.LastWriteTimeUtc.Ticks.ToString(CultureInfo.InvariantCulture);
                 string cached;
                 if(dlcDisplayNameCache.TryGetValue(key,out cached)) return cached;
                 string title=fallback;
@@ -358,7 +359,7 @@ namespace GHWoRLauncherNative {
                 if(!string.IsNullOrWhiteSpace(currentTarget) && indent>currentIndent) {
                     // A target counts as WoR when its game is gh5, wor or ghwor, quoted or not, in
                     // any case. The first such target in file order wins.
-                    var match=System.Text.RegularExpressions.Regex.Match(t,"^game\\s*:\\s*['\"]?(gh5|wor|ghwor)['\"]?\\s*$",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    var match=Regex.Match(t,"^game\\s*:\\s*['\"]?(gh5|wor|ghwor)['\"]?\\s*$",RegexOptions.IgnoreCase);
                     if(match.Success) return currentTarget;
                 }
             }
@@ -444,7 +445,7 @@ namespace GHWoRLauncherNative {
                         using(var package=new WoRStfsCacheReader(file)) {
                             // Only packages whose embedded title id equals this constant are kept,
                             // and the file name and location play no part in the match.
-                            if(package.TitleId==0x41560830u) found.Add(file);
+                            if(package.TitleId==CustomCacheV31.CacheTitleId) found.Add(file);
                         }
                     } catch { }
                 }
@@ -522,21 +523,21 @@ namespace GHWoRLauncherNative {
                 // Only direct children of the target, exactly two spaces deeper, are considered,
                 // so nested keys with the same name are ignored.
                 if(LeadingSpaces(raw)!=indent+2) continue;
-                if(System.Text.RegularExpressions.Regex.IsMatch(t,"^song-id\\s*:",System.Text.RegularExpressions.RegexOptions.IgnoreCase)) songLine=i;
-                if(System.Text.RegularExpressions.Regex.IsMatch(t,"^cdl\\s*:",System.Text.RegularExpressions.RegexOptions.IgnoreCase)) cdlLine=i;
+                if(Regex.IsMatch(t,"^song-id\\s*:",RegexOptions.IgnoreCase)) songLine=i;
+                if(Regex.IsMatch(t,"^cdl\\s*:",RegexOptions.IgnoreCase)) cdlLine=i;
                 // New keys go after the last game or plan line of the target, or straight after
                 // the target header if it has neither.
-                if(System.Text.RegularExpressions.Regex.IsMatch(t,"^(game|plan)\\s*:",System.Text.RegularExpressions.RegexOptions.IgnoreCase)) insertAt=i+1;
+                if(Regex.IsMatch(t,"^(game|plan)\\s*:",RegexOptions.IgnoreCase)) insertAt=i+1;
             }
 
             // Existing song-id and cdl lines are rewritten in place at the target's child indent,
             // so any value already there is replaced rather than duplicated.
-            if(songLine>=0) lines[songLine]=prefix+"song-id: "+dlcId.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            if(cdlLine>=0) lines[cdlLine]=prefix+"cdl: "+dlcId.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            if(songLine>=0) lines[songLine]=prefix+"song-id: "+dlcId.ToString(CultureInfo.InvariantCulture);
+            if(cdlLine>=0) lines[cdlLine]=prefix+"cdl: "+dlcId.ToString(CultureInfo.InvariantCulture);
 
             var insert=new List<string>();
-            if(songLine<0) insert.Add(prefix+"song-id: "+dlcId.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            if(cdlLine<0) insert.Add(prefix+"cdl: "+dlcId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            if(songLine<0) insert.Add(prefix+"song-id: "+dlcId.ToString(CultureInfo.InvariantCulture));
+            if(cdlLine<0) insert.Add(prefix+"cdl: "+dlcId.ToString(CultureInfo.InvariantCulture));
             if(insert.Count>0) lines.InsertRange(insertAt,insert);
             File.WriteAllLines(songYml,lines.ToArray(),new UTF8Encoding(false));
 
@@ -544,8 +545,8 @@ namespace GHWoRLauncherNative {
             string[] check=ReadUtf8Lines(songYml);
             // The pattern embeds the number and is anchored at both ends, so dlcId 12345 matches
             // "cdl: 12345" but not "cdl: 123456" or "cdl: 12345 # old".
-            string songRegex="^song-id\\s*:\\s*"+dlcId.ToString(System.Globalization.CultureInfo.InvariantCulture)+"\\s*$";
-            string cdlRegex="^cdl\\s*:\\s*"+dlcId.ToString(System.Globalization.CultureInfo.InvariantCulture)+"\\s*$";
+            string songRegex="^song-id\\s*:\\s*"+dlcId.ToString(CultureInfo.InvariantCulture)+"\\s*$";
+            string cdlRegex="^cdl\\s*:\\s*"+dlcId.ToString(CultureInfo.InvariantCulture)+"\\s*$";
             bool songOk=false,cdlOk=false;
             // Reusar región del target en el archivo final consultando nuevamente.
             var finalLines=new List<string>(check);
@@ -558,8 +559,8 @@ namespace GHWoRLauncherNative {
                     string raw=finalLines[i] ?? "";
                     if(LeadingSpaces(raw)!=fIndent+2) continue;
                     string t=raw.Trim();
-                    if(System.Text.RegularExpressions.Regex.IsMatch(t,songRegex,System.Text.RegularExpressions.RegexOptions.IgnoreCase)) songOk=true;
-                    if(System.Text.RegularExpressions.Regex.IsMatch(t,cdlRegex,System.Text.RegularExpressions.RegexOptions.IgnoreCase)) cdlOk=true;
+                    if(Regex.IsMatch(t,songRegex,RegexOptions.IgnoreCase)) songOk=true;
+                    if(Regex.IsMatch(t,cdlRegex,RegexOptions.IgnoreCase)) cdlOk=true;
                 }
             }
             if(!songOk || !cdlOk) throw new InvalidDataException("song.yml did not retain the requested GH:WoR song-id/cdl.");

@@ -54,8 +54,8 @@ namespace GHWoRLauncherNative
         {
             GHWoRWorSkin.Polish.Preload();
             GHWoRProfileR3.ProfileExtension.Bootstrap();
-            System.Windows.Forms.Application.EnableVisualStyles();
-            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
             string root = RootFromArgs(args);
             bool selfTest = HasArg(args, "--selftest");
             bool baselinePreflight = HasArg(args, "--baseline-preflight");
@@ -182,8 +182,8 @@ namespace GHWoRLauncherNative
                     List<DlcCandidate> items = new List<DlcCandidate>();
                     foreach (string f in ofd.FileNames)
                     {
-                        string titleId, id;
-                        if (!TryReadEmbeddedStfsTitleId(f, out titleId, out id)) throw new InvalidDataException(Path.GetFileName(f) + ": " + id);
+                        string titleId, error;
+                        if (!TryReadEmbeddedStfsTitleId(f, out titleId, out error)) throw new InvalidDataException(Path.GetFileName(f) + ": " + error);
                         if (!string.Equals(titleId, "41560830", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(Path.GetFileName(f) + T(" no es un paquete de soporte WoR 41560830.", " is not a WoR 41560830 support package."));
                         // HeaderPath is left null; these packages come from a loose file, not from
                         // a content folder with a header.
@@ -296,11 +296,11 @@ namespace GHWoRLauncherNative
             if (dlcGrid == null) return;
             dlcGrid.Rows.Clear();
             int count = 0;
-            string root = ContentRoot();
+            string contentRoot = ContentRoot();
             HashSet<string> registeredCustoms = RegisteredCustomKeys();
-            if (Directory.Exists(root))
+            if (Directory.Exists(contentRoot))
             {
-                foreach (string titleDir in Directory.GetDirectories(root))
+                foreach (string titleDir in Directory.GetDirectories(contentRoot))
                 {
                     string titleId = Path.GetFileName(titleDir);
                     if (!Regex.IsMatch(titleId, "^[0-9A-Fa-f]{8}$")) continue;
@@ -320,7 +320,7 @@ namespace GHWoRLauncherNative
                 }
             }
             // The count covers files and folders alike, including customs.
-            dlcStatus.Text = count.ToString() + T(" paquete(s) detectados en ", " package(s) detected in ") + root;
+            dlcStatus.Text = count.ToString() + T(" paquete(s) detectados en ", " package(s) detected in ") + contentRoot;
             UpdateDlcScrollRange();
         }
         void RefreshCustom()
