@@ -222,7 +222,7 @@ namespace GHWoRLauncherNative
         private void RestoreRexGlueStablePreset()
         {
             rexTearing.Checked = false;
-            GHWoRWorSkin.WorBox.Show(this, T("Base estable del laboratorio cargada en los controles.\r\n\r\nPreset: F152ECFCC7BB172CEF58B22820B82E9E653E42F1C95B16F115243257008B8BAC\r\n\r\nNo se tocó Audio/XMA ni otras pestañas. Apretá Guardar para aplicarla.", "Stable laboratory baseline loaded into the controls.\r\n\r\nPreset: F152ECFCC7BB172CEF58B22820B82E9E653E42F1C95B16F115243257008B8BAC\r\n\r\nAudio/XMA and other tabs were not changed. Press Save to apply it."), "GH Metallica Launcher", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            GHWoRWorSkin.WorBox.Show(this, T("Base estable del laboratorio cargada en los controles.\r\n\r\nPreset: " + RexStablePresetId + "\r\n\r\nNo se tocó Audio/XMA ni otras pestañas. Apretá Guardar para aplicarla.", "Stable laboratory baseline loaded into the controls.\r\n\r\nPreset: " + RexStablePresetId + "\r\n\r\nAudio/XMA and other tabs were not changed. Press Save to apply it."), "GH Metallica Launcher", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         private WallpaperPage BuildDlcPage()

@@ -185,7 +185,7 @@ namespace GHWoRLauncherNative
             {
                 var byMeaning = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase){{"pad_a",T("Verde (A)","Green (A)")},{"pad_b",T("Rojo (B)","Red (B)")},{"pad_x",T("Azul (X)","Blue (X)")},{"pad_y",T("Amarillo (Y)","Yellow (Y)")},
                     {"pad_lb",T("Kick / Bombo (LB)","Kick (LB)")},{"pad_rb",T("Naranja (RB)","Orange (RB)")},{"pad_start","Start"},{"pad_back","Back"},{"pad_up",T("D-Pad Arriba","D-Pad Up")},{"pad_down",T("D-Pad Abajo","D-Pad Down")},{"pad_left",T("D-Pad Izquierda","D-Pad Left")},{"pad_right",T("D-Pad Derecha","D-Pad Right")}};
-                string easy; if (byMeaning.TryGetValue(n, out easy)) return easy;
+                string friendly; if (byMeaning.TryGetValue(n, out friendly)) return friendly;
             }
             n = n.Replace("_", " ");
             if (n.Length > 0) n = char.ToUpperInvariant(n[0]) + n.Substring(1);
@@ -326,14 +326,14 @@ namespace GHWoRLauncherNative
         private string FriendlyNormalJoystick(string key)
         {
             string suffix = JoyPadSuffix(key);
-            var easy = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase) {
+            var names = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase) {
                 {"a","A"},{"b","B"},{"x","X"},{"y","Y"},{"lb","LB"},{"rb","RB"},{"lt","LT"},{"rt","RT"},{"ls",T("LS / Click stick izquierdo","LS / Left stick click")},{"rs",T("RS / Click stick derecho","RS / Right stick click")},
                 {"ls_up",T("Stick izquierdo Arriba","Left stick Up")},{"ls_down",T("Stick izquierdo Abajo","Left stick Down")},{"ls_left",T("Stick izquierdo Izquierda","Left stick Left")},{"ls_right",T("Stick izquierdo Derecha","Left stick Right")},
                 {"rs_up",T("Stick derecho Arriba","Right stick Up")},{"rs_down",T("Stick derecho Abajo","Right stick Down")},{"rs_left",T("Stick derecho Izquierda","Right stick Left")},{"rs_right",T("Stick derecho Derecha","Right stick Right")},
                 {"start","Start"},{"back","Back"},{"up",T("D-Pad Arriba","D-Pad Up")},{"down",T("D-Pad Abajo","D-Pad Down")},{"left",T("D-Pad Izquierda","D-Pad Left")},{"right",T("D-Pad Derecha","D-Pad Right")},
                 {"dpad_up",T("D-Pad Arriba","D-Pad Up")},{"dpad_down",T("D-Pad Abajo","D-Pad Down")},{"dpad_left",T("D-Pad Izquierda","D-Pad Left")},{"dpad_right",T("D-Pad Derecha","D-Pad Right")}
             };
-            string value; if (easy.TryGetValue(suffix, out value)) return value;
+            string value; if (names.TryGetValue(suffix, out value)) return value;
             string n = suffix.Replace("_", " "); if (n.Length > 0) n = char.ToUpperInvariant(n[0]) + n.Substring(1); return n;
         }
 
