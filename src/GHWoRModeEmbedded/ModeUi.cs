@@ -83,13 +83,13 @@ namespace GHWoRModeEmbedded
             // Process names are matched without the .exe extension.
             return Process.GetProcessesByName("GHM").Length > 0 || Process.GetProcessesByName("xenia_canary").Length > 0;
         }
-        static string ToC(string root) { return Path.Combine(root, "data", "compressed", "compress.toc.xen"); }
+        static string TocPath(string root) { return Path.Combine(root, "data", "compressed", "compress.toc.xen"); }
         static int CurrentMode()
         {
             // The graphics set is checked first because its TOC is neither the GHWoR nor the
             // GHWoR+ one. It counts as mode 0. Any failure, such as a missing config or TOC,
             // yields -1.
-            try { if (GfxInstalled()) return 0; string h = Hash(ToC(GameRoot())); if (h == VanillaToc || h == GfxToc) return 0; if (h == PlusToc) return 1; } catch { }
+            try { if (GfxInstalled()) return 0; string h = Hash(TocPath(GameRoot())); if (h == VanillaToc || h == GfxToc) return 0; if (h == PlusToc) return 1; } catch { }
             return -1;
         }
         static ComboBox MakeCombo()
@@ -116,16 +116,16 @@ namespace GHWoRModeEmbedded
                     // text mentions the game language, in Spanish or English.
                     if (!card.GetType().Name.Contains("SectionPanel")) continue;
                     bool hasLanguage = false;
-                    foreach (object item in card.Controls)
+                    foreach (Control item in card.Controls)
                     {
-                        string t = (((Control)item).Text ?? "").ToLowerInvariant();
+                        string t = (item.Text ?? "").ToLowerInvariant();
                         if (t.Contains("idioma del juego") || t.Contains("game language")) hasLanguage = true;
                     }
                     if (hasLanguage) { graphics = card; break; }
                 }
                 if (graphics == null) return;
                 // The name check stops a second call from adding a duplicate row.
-                foreach (object item in graphics.Controls) if (((Control)item).Name == "GHWoRMode_Selector") return;
+                foreach (Control item in graphics.Controls) if (item.Name == "GHWoRMode_Selector") return;
 
                 bool en = page.Text.IndexOf("Graphics", StringComparison.OrdinalIgnoreCase) >= 0;
                 Label label = new Label();
@@ -258,7 +258,7 @@ namespace GHWoRModeEmbedded
             try
             {
                 if (GameIsOpen()) throw new IOException("Cerrá el juego antes de cambiar de modo.");
-                string root = GameRoot(); string toc = ToC(root); string tocHash = Hash(toc);
+                string root = GameRoot(); string toc = TocPath(root); string tocHash = Hash(toc);
                 if (tocHash != VanillaToc && tocHash != PlusToc && tocHash != GfxToc)
                     throw new IOException("El TOC actual no corresponde a GHWoR o GHWoR+. No se sobrescribió.");
                 string pakRoot = Path.Combine(root, "data", "pak");

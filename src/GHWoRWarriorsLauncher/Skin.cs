@@ -117,7 +117,7 @@ namespace GHWoRWarriorsLauncher
             return field.GetValue(o);
         }
 
-        static Control C(Form f, string name) { return (Control)Field(f, name); }
+        static Control ControlField(Form f, string name) { return (Control)Field(f, name); }
 
         public static Image Texture(string name)
         {
@@ -360,12 +360,12 @@ namespace GHWoRWarriorsLauncher
             else panel.Text = string.Empty;
         }
 
-        static IEnumerable<Control> Desc(Control root)
+        static IEnumerable<Control> Descendants(Control root)
         {
             foreach (Control c in root.Controls)
             {
                 yield return c;
-                foreach (Control child in Desc(c)) yield return child;
+                foreach (Control child in Descendants(c)) yield return child;
             }
         }
 
@@ -648,7 +648,7 @@ namespace GHWoRWarriorsLauncher
             form.Controls.Add(banner);
             banner.BringToFront();
 
-            C(form, "launcherBackground").Visible = false;
+            ControlField(form, "launcherBackground").Visible = false;
             foreach (Control c in originalControls)
                 if (c is Label && (c.Text.Contains("Fondo del launcher") || c.Text.Contains("Launcher background")))
                     c.Visible = false;
@@ -660,7 +660,7 @@ namespace GHWoRWarriorsLauncher
             TabPage main = tabs.TabPages[0];
 
             // Section panels are found by type name. The caption is read before Caption blanks it.
-            foreach (Control panel in Desc(form))
+            foreach (Control panel in Descendants(form))
             {
                 if (panel.GetType().Name != "SectionPanel") continue;
                 PropertyInfo captionProperty = panel.GetType().GetProperty("Caption");
@@ -669,14 +669,14 @@ namespace GHWoRWarriorsLauncher
                 panel.Paint += delegate(object sender, PaintEventArgs e) { PaintSection((Control)sender, e); };
                 Caption(panel, old);
             }
-            foreach (Control c in Desc(form))
+            foreach (Control c in Descendants(form))
                 if (c.GetType().Name == "DarkButton")
                     ((Button)c).Paint += delegate(object sender, PaintEventArgs e) { PaintButton((Control)sender, e); };
 
             // Show one coherent Game/System card and one Display card.
-            Control advanced = C(form, "language").Parent;
-            Control gpu = C(form, "outputRes").Parent;
-            Control resolution = C(form, "aa").Parent;
+            Control advanced = ControlField(form, "language").Parent;
+            Control gpu = ControlField(form, "outputRes").Parent;
+            Control resolution = ControlField(form, "aa").Parent;
             resolution.Visible = false;
             foreach (Control c in main.Controls.Cast<Control>().ToArray())
                 if (c != advanced && c != gpu) c.Visible = false;
@@ -724,7 +724,7 @@ namespace GHWoRWarriorsLauncher
                 if (ValidateScalePack(root, candidate) == null)
                     scaleChoice.Items.Add(candidate + "x");
             // Falls back to 1x when the saved scale's item was not added.
-            scaleChoice.SelectedItem = scaleChoice.Items.Contains(scale + "x") ? (object)(scale + "x") : "1x";
+            scaleChoice.SelectedItem = scaleChoice.Items.Contains(scale + "x") ? scale + "x" : "1x";
             scaleChoice.SetBounds(160, 41, 92, 27);
             scaleChoice.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             upscalePanel.Controls.Add(scaleChoice);
@@ -746,9 +746,9 @@ namespace GHWoRWarriorsLauncher
             LabelAt(upscalePanel, "Multiplica la resolución interna: 2x pide más memoria de video. La salida es independiente.", 270, 44, advanced.Width - 290, 25);
             LabelAt(upscalePanel, "Espera cooperativa activa en este runtime.", 23, 82, 390, 24);
 
-            ReplaceCheck(advanced, (CheckBox)C(form, "vsync"));
-            ReplaceCheck(gpu, (CheckBox)C(form, "fullscreen"));
-            InputFrame(C(form, "hz")); InputFrame(C(form, "width")); InputFrame(C(form, "height"));
+            ReplaceCheck(advanced, (CheckBox)ControlField(form, "vsync"));
+            ReplaceCheck(gpu, (CheckBox)ControlField(form, "fullscreen"));
+            InputFrame(ControlField(form, "hz")); InputFrame(ControlField(form, "width")); InputFrame(ControlField(form, "height"));
 
             TabPage oldRexGlue = tabs.TabPages.Cast<TabPage>().FirstOrDefault(p => p.Text.Contains("ReXGlue"));
             if (oldRexGlue != null)
@@ -867,7 +867,7 @@ namespace GHWoRWarriorsLauncher
                     value = value.Substring(1, value.Length - 2).Replace(@"\\", @"\").TrimEnd('\\');
                     // An empty quoted value is never passed on, so it cannot override a value
                     // bound to the root.
-                    if (value.Length == 0) continue; // never override a root-bound value with a blank TOML value
+                    if (value.Length == 0) continue;
                 }
                 // An argument already present in info.Arguments wins over the TOML. The appended
                 // text matches too, so when a key repeats in the TOML only its first value is
