@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using GHWoRWorSkin;
 
 namespace GHWoRProfileR3 {
-    #region File 'ProfileExtension.cs'
     public static class ProfileExtension {
         static bool integrated;
         static bool started;
@@ -75,18 +74,18 @@ namespace GHWoRProfileR3 {
             tab.AutoScroll=true;
             tabs.TabPages.Add(tab);
 
-            Panel pa=new Panel(); pa.SetBounds(16,18,925,270); pa.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right; pa.BackColor=Color.FromArgb(20,17,15);
-            pa.Paint+=(_o,pe)=>ControlPaint.DrawBorder(pe.Graphics,pa.ClientRectangle,Color.FromArgb(210,110,49),ButtonBorderStyle.Solid);
-            tab.Controls.Add(pa);
+            Panel panel=new Panel(); panel.SetBounds(16,18,925,270); panel.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right; panel.BackColor=Color.FromArgb(20,17,15);
+            panel.Paint+=(_o,pe)=>ControlPaint.DrawBorder(pe.Graphics,panel.ClientRectangle,Color.FromArgb(210,110,49),ButtonBorderStyle.Solid);
+            tab.Controls.Add(panel);
 
-            Label title=NewLabel(spanish?"Perfil del jugador":"Player profile",21,17,460,30,true); pa.Controls.Add(title);
-            pa.Controls.Add(NewLabel(spanish?"Nombre que muestra Guitar Hero:":"Name shown in Guitar Hero:",24,65,340,25,false));
-            TextBox nameBox=new TextBox(); nameBox.SetBounds(24,97,330,27); nameBox.BackColor=Color.FromArgb(15,15,15); nameBox.ForeColor=Color.White; nameBox.BorderStyle=BorderStyle.FixedSingle; nameBox.Font=new Font("Segoe UI",11F,FontStyle.Regular); nameBox.MaxLength=15; nameBox.Text=GetNameFromToml(tomlPath); pa.Controls.Add(nameBox);
-            Label hint=NewLabel(spanish?"Maximo: 15 bytes UTF-8. El nombre se aplica al reiniciar el juego.":"Maximum: 15 UTF-8 bytes. The name applies after restarting the game.",24,136,845,25,false); hint.ForeColor=Color.FromArgb(220,218,209); pa.Controls.Add(hint);
-            string xuid=GetKeyFromToml(tomlPath,"user_profile_xuid",Polish.IsEnglish?"(unchanged)":"(sin modificar)"); Label xu=NewLabel((spanish?"XUID actual (se conserva): ":"Current XUID (preserved): ")+xuid,24,168,850,25,false); xu.ForeColor=Color.FromArgb(211,207,203); pa.Controls.Add(xu);
+            Label title=NewLabel(spanish?"Perfil del jugador":"Player profile",21,17,460,30,true); panel.Controls.Add(title);
+            panel.Controls.Add(NewLabel(spanish?"Nombre que muestra Guitar Hero:":"Name shown in Guitar Hero:",24,65,340,25,false));
+            TextBox nameBox=new TextBox(); nameBox.SetBounds(24,97,330,27); nameBox.BackColor=Color.FromArgb(15,15,15); nameBox.ForeColor=Color.White; nameBox.BorderStyle=BorderStyle.FixedSingle; nameBox.Font=new Font("Segoe UI",11F,FontStyle.Regular); nameBox.MaxLength=15; nameBox.Text=GetNameFromToml(tomlPath); panel.Controls.Add(nameBox);
+            Label hint=NewLabel(spanish?"Maximo: 15 bytes UTF-8. El nombre se aplica al reiniciar el juego.":"Maximum: 15 UTF-8 bytes. The name applies after restarting the game.",24,136,845,25,false); hint.ForeColor=Color.FromArgb(220,218,209); panel.Controls.Add(hint);
+            string xuid=GetKeyFromToml(tomlPath,"user_profile_xuid",Polish.IsEnglish?"(unchanged)":"(sin modificar)"); Label xuidLabel=NewLabel((spanish?"XUID actual (se conserva): ":"Current XUID (preserved): ")+xuid,24,168,850,25,false); xuidLabel.ForeColor=Color.FromArgb(211,207,203); panel.Controls.Add(xuidLabel);
 
-            Button saveButton=new Button(); saveButton.SetBounds(24,205,190,36); saveButton.FlatStyle=FlatStyle.Flat; saveButton.FlatAppearance.BorderColor=Color.FromArgb(224,105,39); saveButton.BackColor=Color.FromArgb(40,23,16); saveButton.ForeColor=Color.White; saveButton.Font=new Font("Segoe UI",9.5F,FontStyle.Bold); saveButton.Text=spanish?"Guardar perfil":"Save profile"; pa.Controls.Add(saveButton);
-            Label status=NewLabel("",225,210,660,36,false); status.ForeColor=Color.FromArgb(180,230,178); pa.Controls.Add(status);
+            Button saveButton=new Button(); saveButton.SetBounds(24,205,190,36); saveButton.FlatStyle=FlatStyle.Flat; saveButton.FlatAppearance.BorderColor=Color.FromArgb(224,105,39); saveButton.BackColor=Color.FromArgb(40,23,16); saveButton.ForeColor=Color.White; saveButton.Font=new Font("Segoe UI",9.5F,FontStyle.Bold); saveButton.Text=spanish?"Guardar perfil":"Save profile"; panel.Controls.Add(saveButton);
+            Label status=NewLabel("",225,210,660,36,false); status.ForeColor=Color.FromArgb(180,230,178); panel.Controls.Add(status);
 
             saveButton.Click+=(_a,_b)=>{
                 try {
@@ -98,7 +97,6 @@ namespace GHWoRProfileR3 {
                     if(newName.Length==0||Encoding.UTF8.GetByteCount(newName)>15||newName.IndexOfAny(new[]{'\r','\n','\\','"','\0'})>=0) throw new ArgumentException(spanish?"Usa de 1 a 15 bytes, sin comillas ni barras invertidas.":"Use 1 to 15 bytes, without quotes or backslashes.");
                     foreach(char c in newName) if(char.IsControl(c)) throw new ArgumentException("Caracter de control no permitido.");
                     if(!File.Exists(tomlPath)) throw new FileNotFoundException("No existe ghm-launcher.toml",tomlPath);
-                    bool createdOriginalBackup=File.Exists(Path.Combine(root,"ghm-launcher.toml.before_alpha9_perfil_r2.bak"));
 
                     FieldInfo cfgField=form.GetType().GetField("cfg",BindingFlags.Instance|BindingFlags.NonPublic);
                     if(cfgField==null) throw new InvalidOperationException("No se encontro el TOML interno del launcher.");
@@ -114,7 +112,7 @@ namespace GHWoRProfileR3 {
                     if(GetKeyFromToml(tomlPath,"user_profile_name","")!=newName) throw new IOException("El nombre no quedo guardado correctamente.");
                     status.Text = spanish ? "Perfil guardado. Abri el juego para ver el nombre." : "Profile saved. Start the game to see your name.";
                 }
-                catch(Exception ex) { Exception shown=ex is System.Reflection.TargetInvocationException && ex.InnerException!=null?ex.InnerException:ex; status.Text = spanish ? "No se pudo guardar el perfil." : "Could not save the profile."; WorBox.Show(shown.Message,"Alpha 2 Perfil",MessageBoxButtons.OK,MessageBoxIcon.Error); }
+                catch(Exception ex) { Exception shown=ex is TargetInvocationException && ex.InnerException!=null?ex.InnerException:ex; status.Text = spanish ? "No se pudo guardar el perfil." : "Could not save the profile."; WorBox.Show(shown.Message,"Alpha 2 Perfil",MessageBoxButtons.OK,MessageBoxIcon.Error); }
             };
         }
 
@@ -309,9 +307,9 @@ namespace GHWoRProfileR3 {
                 if(s.Read(packMagic,0,4)!=4) return "";
                 // Larger files must start with one of these three four-letter tags, or no name is
                 // read.
-                if((packMagic[0]!=(byte)'C'||packMagic[1]!=(byte)'O'||packMagic[2]!=(byte)'N'||packMagic[3]!=(byte)' ') &&
-                   (packMagic[0]!=(byte)'L'||packMagic[1]!=(byte)'I'||packMagic[2]!=(byte)'V'||packMagic[3]!=(byte)'E') &&
-                   (packMagic[0]!=(byte)'P'||packMagic[1]!=(byte)'I'||packMagic[2]!=(byte)'R'||packMagic[3]!=(byte)'S')) return "";
+                if((packMagic[0]!='C'||packMagic[1]!='O'||packMagic[2]!='N'||packMagic[3]!=' ') &&
+                   (packMagic[0]!='L'||packMagic[1]!='I'||packMagic[2]!='V'||packMagic[3]!='E') &&
+                   (packMagic[0]!='P'||packMagic[1]!='I'||packMagic[2]!='R'||packMagic[3]!='S')) return "";
 
                 string fallback="";
                 for(int i=0; i<18; i++) {
@@ -342,7 +340,7 @@ namespace GHWoRProfileR3 {
             s.Position=offset;
             byte[] raw=new byte[size];
             if(s.Read(raw,0,raw.Length)!=raw.Length) return "";
-                string text=Encoding.BigEndianUnicode.GetString(raw);
+            string text=Encoding.BigEndianUnicode.GetString(raw);
             int nul=text.IndexOf('\0');
             if(nul>=0) text=text.Substring(0,nul);
             text=text.Trim();
@@ -393,5 +391,4 @@ namespace GHWoRProfileR3 {
             string v=m.Groups[1].Value.Trim(); if(v.Length>=2 && v[0]=='"' && v[v.Length-1]=='"') v=v.Substring(1,v.Length-2); return v;
         }
     }
-    #endregion
 }
